@@ -1,0 +1,7 @@
+namespace Viewer
+{
+    /// <summary>
+    /// Method used to update the Expire column of the Cache
+    /// </summary>
+    public delegate void ExpireAction(ExpireEntry e);
+}

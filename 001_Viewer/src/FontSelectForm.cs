@@ -36,11 +36,11 @@ namespace Viewer
 			boldCheck.Checked = _bold;
 			italicCheck.Checked = _italic;
 			underlineCheck.Checked = _underline;
-			// Must stay the inverse of the mapping in okMenu_Click: Null is 0, Larger is 1,
-			// Smaller is 2.
-			if (_size == RichFontSize.Null)
+			// Must stay the inverse of the mapping in okMenu_Click: Small is 0, Normal is 1,
+			// Large is 2.
+			if (_size == RichFontSize.Small)
 				sizeCombo.SelectedIndex = 0;
-			else if (_size == RichFontSize.Smaller)
+			else if (_size == RichFontSize.Large)
 				sizeCombo.SelectedIndex = 2;
 			else
 				sizeCombo.SelectedIndex = 1;
@@ -183,11 +183,11 @@ namespace Viewer
 			// These indexes follow the sizeCombo item order and must stay in step with the
 			// constructor.
 			if (idx == 0)
-				size = RichFontSize.Null;
+				size = RichFontSize.Small;
 			else if (idx == 1)
-				size = RichFontSize.Larger;
+				size = RichFontSize.Normal;
 			else
-				size = RichFontSize.Smaller;
+				size = RichFontSize.Large;
 			idx = colorCombo.SelectedIndex;
 			// These indexes follow the colorCombo item order: Black, Red, Green, Blue.
 			if (idx == 0)

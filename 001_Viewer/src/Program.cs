@@ -7,7 +7,6 @@ using System.IO;
 using System.Text;
 using System.Runtime.InteropServices;
 using OpenNETCF.Windows.Forms;
-using Wskt;
 
 namespace Viewer
 {
@@ -19,7 +18,7 @@ public class MainForm : System.Windows.Forms.Form
 	[DllImport("coredll.dll",EntryPoint="SHGetSpecialFolderPath")]
 	static extern bool SHGetSpecialFolderPath(
 		int hwndOwner,
-		string lpszPath,
+		StringBuilder lpszPath,
 		int nFolder,
 		bool fCreate);
 
@@ -724,6 +723,8 @@ public class MainForm : System.Windows.Forms.Form
 		}
 		catch(FileNotFoundException)
 		{}
+		catch(ArgumentException)
+		{}
 
 		chatCtl.Initialize();
 		net.SetDeviceCaps(chatCtl.Width-6,chatCtl.Height);
@@ -1063,7 +1064,7 @@ public class MainForm : System.Windows.Forms.Form
 
 	private void NetworkError(NetError err)
 	{
-		if(err==NetError.NetFatal)
+		if(err==NetError.SendError)
 		{
 			net.SignOut();
 		}
@@ -1140,7 +1141,7 @@ public class MainForm : System.Windows.Forms.Form
 	private bool prev_chat_enabled=false;
 	private void NetworkErrorEvent(object sender, EventArgs e)
 	{
-		if(last_err==NetError.RecvTimeout)
+		if(last_err==NetError.Reconnecting)
 		{
 			prev_menu=this.Menu;
 			this.Menu=reconMenu;
@@ -1610,7 +1611,7 @@ public class MainForm : System.Windows.Forms.Form
 					break;
 				}
 
-				chatCtl.EnableTextInput(BrowserTextPos.Separate,
+				chatCtl.EnableTextInput(BrowserTextPos.FixedSelect,
 					resp.secure);
 
 				selectList.Enabled=true;
@@ -1631,7 +1632,7 @@ public class MainForm : System.Windows.Forms.Form
 			}
 			else
 			{
-				chatCtl.EnableTextInput(BrowserTextPos.Right,
+				chatCtl.EnableTextInput(BrowserTextPos.Default,
 					resp.secure);
 			}
 			textBox.Text=resp.def;
@@ -1645,13 +1646,13 @@ public class MainForm : System.Windows.Forms.Form
 			key_options=null;
 			break;
 		case 4:
-			chatCtl.EnableTextInput(BrowserTextPos.Below,
+			chatCtl.EnableTextInput(BrowserTextPos.Bottom,
 				resp.secure);
 
 			key_options=null;
 			break;
 		case 5:
-			chatCtl.EnableTextInput(BrowserTextPos.Below,
+			chatCtl.EnableTextInput(BrowserTextPos.Bottom,
 				resp.secure);
 
 			key_options=real_options;
@@ -2932,11 +2933,11 @@ public class MainForm : System.Windows.Forms.Form
 
 		if(sif.ShowDialog()==DialogResult.OK)
 		{
-			string myDocs=new string(' ', 255);
+			StringBuilder myDocsBuf=new StringBuilder(255);
 
-			SHGetSpecialFolderPath(0,myDocs,myDocumentsFolder,false);
+			SHGetSpecialFolderPath(0,myDocsBuf,myDocumentsFolder,false);
 
-			myDocs=myDocs.Substring(0,myDocs.IndexOf('\0'));
+			string myDocs=myDocsBuf.ToString();
 			string dest_path=Path.Combine(myDocs,sif.filename+".jpg");
 			File.Copy(last_img_file,dest_path,true);
 		}
@@ -3605,7 +3606,7 @@ public class MainForm : System.Windows.Forms.Form
 			sb.Append(sf.msg_title);
 			sb.Append("</title>");
 
-			chatCtl.CurrPage.SaveTo(sb,HtmlFilter.OnlyAttributes);
+			chatCtl.CurrPage.SaveTo(sb,HtmlFilter.Forward);
 			net.SendAlertMsg(sf.selection.id,sb.ToString(),true);
 		}
 	}

@@ -20,8 +20,8 @@ namespace Viewer
 		/// The order must match the folderCombo items, because the selected index picks the path.
 		/// </summary>
 		private string[] folders = {
-			"\\My Documents",
-			"\\Storage Card\\My Documents"
+			"/My Documents",
+			"/Storage Card/My Documents"
 		};
 		private System.Windows.Forms.Label label1;
 		private System.Windows.Forms.ComboBox folderCombo;

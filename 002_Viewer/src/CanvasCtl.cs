@@ -70,7 +70,10 @@ namespace Viewer
 				anim_timer.Enabled = true;
 			}
 			else
+			{
 				num_frames = 0;
+				node.Rebuild();
+			}
 
 			base.Show();
 		}
@@ -181,8 +184,73 @@ namespace Viewer
 		}
 	}
 
+	/// <summary>
+	/// Draws a canvas's commands on its bitmap. Each command ends with ';': "c COLOR" sets pen
+	/// and brush (a name or #RRGGBB), "m X,Y" moves to a point, "l X,Y" draws a line to it,
+	/// "r X,Y,W,H" fills a rectangle, "t X,Y,TEXT" draws text. Coordinates are in view units.
+	/// </summary>
 	public class CanvasRenderer : IDisposable
 	{
+		public CanvasRenderer(Bitmap img, Color bk_color, RectangleF view)
+		{
+			this.img = img;
+			this.bk_color = bk_color;
+			g = Graphics.FromImage(img);
+			if (view.Width > 0 && view.Height > 0)
+			{
+				view_port = view;
+				xs = img.Width / view.Width;
+				ys = img.Height / view.Height;
+			}
+			else
+			{
+				view_port = RectangleF.Empty;
+				xs = ys = 1;
+			}
+			pen = new Pen(Color.White);
+			br = new SolidBrush(Color.White);
+			font = new Font(FontFamily.GenericSansSerif, 8, FontStyle.Regular);
+		}
+
+		public void Exec(string contents)
+		{
+			foreach (string cmd in contents.Split(';'))
+			{
+				string c = cmd.Trim();
+				if (c.Length < 2)
+					continue;
+				// The text command's last field may itself hold commas.
+				string[] a = c.Substring(1).Trim().Split(new char[] { ',' }, c[0] == 't' ? 3 : 4);
+				try
+				{
+					switch (c[0])
+					{
+					case 'c':
+						pen.Color = br.Color = ColorTranslator.FromHtml(a[0]);
+						break;
+					case 'm':
+						last = new Point((int)ParseX(a[0]), (int)ParseY(a[1]));
+						break;
+					case 'l':
+						Point to = new Point((int)ParseX(a[0]), (int)ParseY(a[1]));
+						g.DrawLine(pen, last, to);
+						last = to;
+						break;
+					case 'r':
+						float x = ParseX(a[0]), y = ParseY(a[1]);
+						g.FillRectangle(br, x, y, float.Parse(a[2]) * xs, float.Parse(a[3]) * ys);
+						break;
+					case 't':
+						g.DrawString(a[2], font, br, ParseX(a[0]), ParseY(a[1]));
+						break;
+					}
+				}
+				catch (FormatException) { }
+				catch (IndexOutOfRangeException) { }
+				catch (ArgumentException) { }
+			}
+		}
+
 		public void Dispose()
 		{
 			g.Dispose();

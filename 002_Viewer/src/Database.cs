@@ -184,7 +184,7 @@ namespace Viewer
 			// GetCallingAssembly resolves to whoever called GetMyFolder, so a caller in another
 			// assembly gets that assembly's folder.
 			string my_folder = Assembly.GetCallingAssembly().GetName().CodeBase;
-			my_folder = my_folder.Replace(@"file:///", "");
+			my_folder = new Uri(my_folder).LocalPath;
 			return Path.GetDirectoryName(my_folder);
 		}
 

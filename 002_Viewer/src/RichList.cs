@@ -57,6 +57,26 @@ namespace Viewer {
 		protected int tapY;
 		private int scroll_bar_width = 0;
 
+		public RichList() {
+			InitializeComponent();
+			read = new Font(Font.Name, Font.Size, FontStyle.Regular);
+			unread = new Font(Font.Name, Font.Size, FontStyle.Bold);
+			font_height = unread.Height;
+			System.Reflection.Assembly a = System.Reflection.Assembly.GetExecutingAssembly();
+			using (System.IO.Stream st = a.GetManifestResourceStream("Viewer.check.gif")) {
+				check_icon = new Bitmap(st);
+			}
+			using (System.IO.Stream st = a.GetManifestResourceStream("Viewer.uncheck.gif")) {
+				uncheck_icon = new Bitmap(st);
+			}
+			// An icon taller than a row is scaled from icon_rect into the row-high check_box.
+			icon_rect = new Rectangle(0, 0, check_icon.Width, check_icon.Height);
+			check_box = new Rectangle(0, 0, font_height, font_height);
+			list = new HtmlNodeCollection();
+			elem_container = new Section(null);
+			curr_sel = -1;
+		}
+
 		public event ListBackEvent Back {
 			add    { back_handler += value; }
 			remove { back_handler -= value; }
@@ -87,6 +107,39 @@ namespace Viewer {
 		/// </summary>
 		public Section Items {
 			get { return elem_container; }
+			set {
+				elem_container = value;
+				head = value.SelectSingleNode("//head");
+				tail = value.SelectSingleNode("//tail");
+				menu_id = null;
+				def_onsel = null;
+				items_expire = 0;
+				detail_lines = 0;
+				if (value.Attributes != null) {
+					HtmlAttribute a = value.Attributes["menu"];
+					if (a != null) {
+						menu_id = a.Value;
+					}
+					a = value.Attributes["onsel"];
+					if (a != null) {
+						def_onsel = a.Value;
+					}
+					try {
+						a = value.Attributes["expire"];
+						if (a != null) {
+							items_expire = int.Parse(a.Value);
+						}
+						a = value.Attributes["detail"];
+						if (a != null) {
+							detail_lines = int.Parse(a.Value);
+						}
+					} catch (FormatException) {
+					}
+				}
+				scroll_offset = 0;
+				curr_sel = -1;
+				Rebuild();
+			}
 		}
 
 		/// <summary>

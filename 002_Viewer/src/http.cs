@@ -23,6 +23,18 @@ namespace Viewer
 		public HtmlAttributeList Attributes = null;
 		protected Point Pos = new Point (0, 0);
 
+		public HtmlNode ()
+		{
+		}
+
+		/// <summary>
+		/// A text node, or raw markup that SelectNodes and SelectSingleNode search in.
+		/// </summary>
+		public HtmlNode (string h)
+		{
+			html = h;
+		}
+
 		public bool HasChildNodes {
 			get {
 				return ChildNodes != null && ChildNodes.Count > 0;
@@ -594,7 +606,7 @@ namespace Viewer
 						Size cs = n.CalcSize (w, h, g, f);
 						// Wrapping happens only here, not in CalcSize, so measured size may differ
 						// from laid-out size.
-						if (Layout == NodeLayout.NewLine && cs.Width + pos.X > w) {
+						if (Layout == NodeLayout.Flow && cs.Width + pos.X > w) {
 							pos.Y += last;
 							last = 0;
 							pos.X = 0;
@@ -905,6 +917,8 @@ namespace Viewer
 		private RectangleF view;
 		// need to handle alpha
 		private Color BackColor = Color.Black;
+
+		public Canvas (string id) : base (id) {}
 
 		public override Size CalcSize (int parent_width, int parent_height, Graphics g, Font f)
 		{

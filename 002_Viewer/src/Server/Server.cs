@@ -14,10 +14,16 @@ namespace Viewer.Server {
     public class Server : System.Web.Services.Protocols.SoapHttpClientProtocol {
         
         /// <summary>
-        /// This is the default endpoint. Set Url before calling to use another.
+        /// The appSettings entry "Viewer.Server.Server" names the endpoint; without it the default is used.
         /// </summary>
         public Server() {
-            this.Url = "http://www.viewer-host.example/server/Server.asmx";
+            string urlSetting = System.Configuration.ConfigurationManager.AppSettings["Viewer.Server.Server"];
+            if ((urlSetting != null)) {
+                this.Url = urlSetting;
+            }
+            else {
+                this.Url = "http://www.viewer-host.example/server/Server.asmx";
+            }
         }
 
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://tempuri.org/GetServer", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]

@@ -2388,7 +2388,7 @@ public class MainForm : System.Windows.Forms.Form
 			return;
 		}
 
-		if(container_id.Length>0 &&
+		if(container_id.Length>0 && mode!='s' &&
 			(!chatCtl.CurrPage.ContainsSect(container_id) ||
 			(chatCtl.CurrPage.ID!=null &&
 			chatCtl.CurrPage.ID!=container_id)))

@@ -267,7 +267,7 @@ namespace Viewer {
 				pe.Graphics.DrawRectangle(black_pen, rect);
 			}
 			Font f = prev.ToFont();
-			SolidBrush sb = new SolidBrush(Color.FromArgb(prev.color_argb));
+			SolidBrush sb = new SolidBrush(Color.FromArgb(255, Color.FromArgb(prev.color_argb)));
 			LineInfo li = new LineInfo(break_indexes);
 			li.LoadNext();
 			for (int i=0; i<chars.Length; i++) {
@@ -281,7 +281,7 @@ namespace Viewer {
 				// Font and brush are rebuilt only when the style changes between characters.
 				if (!ci.Equals(prev)) {
 					f = ci.ToFont();
-					sb = new SolidBrush(Color.FromArgb(ci.color_argb));
+					sb = new SolidBrush(Color.FromArgb(255, Color.FromArgb(ci.color_argb)));
 					prev = ci;
 				}
 				string st = chars[i].ToString();

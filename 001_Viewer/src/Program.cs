@@ -1742,7 +1742,7 @@ public class MainForm : System.Windows.Forms.Form
 		chatCtl.Height=chatCtl.LayoutHeight;
 
 		richList.Top=chatCtl.LayoutHeight;
-		richList.Height=this.Height-richList.Top;
+		richList.Height=this.ClientSize.Height-richList.Top;
 	}
 
 	private void AnalyzeMessage(string msg)

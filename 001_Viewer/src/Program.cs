@@ -1742,7 +1742,7 @@ public class MainForm : System.Windows.Forms.Form
 		chatCtl.Height=chatCtl.LayoutHeight;
 
 		richList.Top=chatCtl.LayoutHeight;
-		richList.Height=this.Height-richList.Top;
+		richList.Height=this.ClientSize.Height-richList.Top;
 	}
 
 	private void AnalyzeMessage(string msg)
@@ -2388,7 +2388,7 @@ public class MainForm : System.Windows.Forms.Form
 			return;
 		}
 
-		if(container_id.Length>0 &&
+		if(container_id.Length>0 && mode!='s' &&
 			(!chatCtl.CurrPage.ContainsSect(container_id) ||
 			(chatCtl.CurrPage.ID!=null &&
 			chatCtl.CurrPage.ID!=container_id)))
@@ -2619,7 +2619,6 @@ public class MainForm : System.Windows.Forms.Form
 				if(curr_chat_with!=null)
 				{
 					net.ExitChat(curr_chat_with.id);
-					curr_chat_with=null;
 
 					sendMenu.Text=exitStr.Text;
 				}

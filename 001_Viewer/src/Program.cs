@@ -1429,7 +1429,7 @@ public class MainForm : System.Windows.Forms.Form
 					LANDELOR landelor=my_db[packet.from];
 					if(landelor!=null)
 					{
-						if(packet.msg.StartsWith("<meta reset="))
+						if(packet.msg.Substring(packet.msg.IndexOf(',')+1).StartsWith("<meta reset="))
 						{
 							ResetCacheItems(landelor,packet.msg);
 						}

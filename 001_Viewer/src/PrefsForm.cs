@@ -84,7 +84,7 @@ namespace Viewer
 			// 
 			this.okBtn.DialogResult = System.Windows.Forms.DialogResult.OK;
 			this.okBtn.Location = new System.Drawing.Point(14, 155);
-			this.okBtn.Size = new System.Drawing.Size(72, 20);
+			this.okBtn.Size = new System.Drawing.Size(72, 22);
 			this.okBtn.Text = "OK";
 			this.okBtn.Click += new System.EventHandler(this.okBtn_Click);
 			// 
@@ -92,7 +92,7 @@ namespace Viewer
 			// 
 			this.cancelBtn.DialogResult = System.Windows.Forms.DialogResult.Cancel;
 			this.cancelBtn.Location = new System.Drawing.Point(132, 155);
-			this.cancelBtn.Size = new System.Drawing.Size(72, 20);
+			this.cancelBtn.Size = new System.Drawing.Size(72, 22);
 			this.cancelBtn.Text = "Cancel";
 			this.cancelBtn.Click += new System.EventHandler(this.cancelBtn_Click);
 			// 

@@ -65,7 +65,7 @@ namespace Viewer
 			// 
 			this.okBtn.DialogResult = System.Windows.Forms.DialogResult.OK;
 			this.okBtn.Location = new System.Drawing.Point(23, 170);
-			this.okBtn.Size = new System.Drawing.Size(72, 20);
+			this.okBtn.Size = new System.Drawing.Size(72, 22);
 			this.okBtn.Text = "OK";
 			this.okBtn.Click += new System.EventHandler(this.okBtn_Click);
 			// 
@@ -73,7 +73,7 @@ namespace Viewer
 			// 
 			this.cancelBtn.DialogResult = System.Windows.Forms.DialogResult.Cancel;
 			this.cancelBtn.Location = new System.Drawing.Point(139, 170);
-			this.cancelBtn.Size = new System.Drawing.Size(72, 20);
+			this.cancelBtn.Size = new System.Drawing.Size(72, 22);
 			this.cancelBtn.Text = "Cancel";
 			this.cancelBtn.Click += new System.EventHandler(this.cancelBtn_Click);
 			// 

@@ -39,6 +39,8 @@ namespace Viewer
 			InitializeComponent();
 			// These numbers match the designed ClientSize of 176x180.
 			Device.CheckScale(this, 176, 180);
+			// The scan's Invoke needs the handle, which the device makes at construction.
+			CreateHandle();
 			// Changing the index from -1 raises SelectedIndexChanged, which starts the first scan.
 			folderCombo.SelectedIndex = 0;
 			listView.ItemActivate += new EventHandler(listView_ItemActivate);

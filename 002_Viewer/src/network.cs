@@ -744,6 +744,8 @@ namespace Viewer
               }
             }
           }
+          else if (connection.Client.Poll(0, SelectMode.SelectRead) && connection.Client.Available == 0)
+            throw new IOException();  // closed by the peer: Mono's DataAvailable gives no error
           else
           {
             // put the thread to sleep - do not waste any more CPU time

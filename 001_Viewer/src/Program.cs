@@ -2619,7 +2619,6 @@ public class MainForm : System.Windows.Forms.Form
 				if(curr_chat_with!=null)
 				{
 					net.ExitChat(curr_chat_with.id);
-					curr_chat_with=null;
 
 					sendMenu.Text=exitStr.Text;
 				}

@@ -148,7 +148,7 @@ namespace Viewer.Tests
 	public class App : IDisposable
 	{
 		public static readonly string Folder = Path.GetDirectoryName(typeof(MainForm).Assembly.Location);
-		public static readonly string Data = Path.Combine(Path.GetTempPath(), "viewer-test-data");
+		public static readonly string Data = Path.Combine(Folder, "server-data");
 		/// <summary>The built-in "add" contact's line in dir.txt.</summary>
 		public const string AddContact = "add,Add a LANDELOR,@0,@2,default.wav,0,0,0,0\n";
 		/// <summary>One stand-in for the whole run; it reads its data folder at each request.</summary>
@@ -180,7 +180,9 @@ namespace Viewer.Tests
 				File.WriteAllText(Path.Combine(Data, "services", services[i] + ".txt"), services[i + 1]);
 			if (Server == null)
 			{
-				Server = new StandInServer(Data, 8720, 8721);
+				// The web service's port from App.config, and the chat server on the next one.
+				int port = new Uri(System.Configuration.ConfigurationManager.AppSettings["Viewer.Server.Server"]).Port;
+				Server = new StandInServer(Data, port, port + 1);
 				Server.Start();
 			}
 			Form = NewForm();

@@ -133,6 +133,7 @@ namespace Viewer
 			// 
 			// colorCombo
 			// 
+			this.colorCombo.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
 			this.colorCombo.Items.Add("Black");
 			this.colorCombo.Items.Add("Red");
 			this.colorCombo.Items.Add("Green");
@@ -142,6 +143,7 @@ namespace Viewer
 			// 
 			// sizeCombo
 			// 
+			this.sizeCombo.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
 			this.sizeCombo.Items.Add("Small");
 			this.sizeCombo.Items.Add("Normal");
 			this.sizeCombo.Items.Add("Large");

@@ -531,7 +531,7 @@ namespace Viewer {
 					if (!ci_ctx.Equals(def_info)) {
 						CloseAttr(sb, ci_ctx, def_info);
 					}
-					OpenAttr(sb, ci_i, ci_ctx);
+					OpenAttr(sb, ci_i, def_info);
 					ci_ctx = ci_i;
 				}
 				sb.Append(chars[i]);

@@ -84,6 +84,7 @@ namespace Viewer
 			// 
 			// soundCombo
 			// 
+			this.soundCombo.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
 			this.soundCombo.Location = new System.Drawing.Point(130, 124);
 			this.soundCombo.Size = new System.Drawing.Size(107, 22);
 			// 

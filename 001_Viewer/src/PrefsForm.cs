@@ -51,6 +51,7 @@ namespace Viewer
 			// warnSizeCombo
 			// 
 			this.warnSizeCombo.Font = new System.Drawing.Font("Nina", 10F, System.Drawing.FontStyle.Regular);
+			this.warnSizeCombo.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
 			this.warnSizeCombo.Items.Add("5K");
 			this.warnSizeCombo.Items.Add("10K");
 			this.warnSizeCombo.Items.Add("20K");
@@ -98,6 +99,7 @@ namespace Viewer
 			// 
 			// reconCombo
 			// 
+			this.reconCombo.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
 			this.reconCombo.Items.Add("15 secs");
 			this.reconCombo.Items.Add("1 min");
 			this.reconCombo.Items.Add("3 mins");

@@ -85,6 +85,7 @@ namespace Viewer
 			// 
 			// folderCombo
 			// 
+			this.folderCombo.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
 			this.folderCombo.Items.Add("My Documents");
 			this.folderCombo.Items.Add("Card/My Documents");
 			this.folderCombo.Location = new System.Drawing.Point(57, 0);

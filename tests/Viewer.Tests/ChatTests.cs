@@ -10,7 +10,6 @@ namespace Viewer.Tests
 	public class ChatTests
 	{
 		const string Alice = "alice,alice\n" + App.AddContact;
-		const string Svc = "svc,Svc,@1,@2,default.wav,1,0,0,0\n";
 
 		/// <summary>Alice signed in, in a chat with the service svc played by rules.</summary>
 		static App Open(string rules, params string[] more)
@@ -19,33 +18,17 @@ namespace Viewer.Tests
 			s[0] = "svc";
 			s[1] = rules;
 			more.CopyTo(s, 2);
-			App app = new App(Alice + Svc, s);
+			App app = new App(Alice + App.Svc, s);
 			app.SignIn(MainMode.Menu);
-			Select(app.Form, 1);
+			App.Open(app.Form, 1);
 			return app;
-		}
-
-		static void Select(MainForm f, int i)
-		{
-			Ui.Run(() => (Ui.Get(f, "mainView") as ListView).Items[i].Selected = true);
-			Ui.Call(f, "mainView_ItemActivate", null, null);
-		}
-
-		/// <summary>A second program signed in as the member whose dir.txt is dir.</summary>
-		static MainForm Second(string dir)
-		{
-			File.WriteAllText(Path.Combine(App.Folder, "dir.txt"), dir);
-			MainForm f = App.NewForm();
-			Ui.Call(f, "signInMenu_Click", null, null);
-			Ui.Wait(() => f.Mode == MainMode.Menu, "second sign in");
-			return f;
 		}
 
 		static void Idle(App app) { app.Wait(() => !(app.Get("wait_icon") as WaitIcon).Showing, "wait icon gone"); }
 		static void Key(App app, char c) { Idle(app); app.Call("chatCtl_KeyPress", null, new KeyPressEventArgs(c)); }
 		static void See(App app, string text) { app.Wait(() => app.Shown.Contains(text), text); }
 		static string Soft(App app) { return (app.Get("sendMenu") as MenuItem).Text; }
-		static void Type(App app, string text) { Ui.Run(() => (app.Get("textBox") as TextBox).Text = text); }
+		static void Type(App app, string text) { (app.Get("textBox") as TextBox).Text = text; }
 		/// <summary>Types into a rich text box's edit field, one character at a time at the caret.</summary>
 		static void Write(RichTextBox r, string text)
 		{
@@ -64,7 +47,7 @@ namespace Viewer.Tests
 				ListViewItem bob = (app.Get("mainView") as ListView).Items[1];
 				Ui.Pump(300);
 				Assert.Equal(2, bob.ImageIndex);
-				MainForm second = Second("bob,bob\n" + App.AddContact);
+				MainForm second = App.Second("bob,bob\n" + App.AddContact);
 				try
 				{
 					app.Wait(() => bob.ImageIndex == 1, "bob online");
@@ -94,7 +77,7 @@ namespace Viewer.Tests
 			{
 				See(app, "HOMEBODY");
 				See(app, "THREE");
-				Assert.Equal("Svc", Ui.Run(() => app.Form.Text));
+				Assert.Equal("Svc", app.Form.Text);
 				Key(app, '1');
 				See(app, "APPENDED");
 				Key(app, '2');
@@ -190,11 +173,11 @@ namespace Viewer.Tests
 
 				app.Call("nav_prv", "new:yn");
 				See(app, "Go on?");
-				Assert.Same(app.Get("yesNoMenu"), Ui.Run(() => app.Form.Menu));
+				Assert.Same(app.Get("yesNoMenu"), app.Form.Menu);
 				Idle(app);
 				app.Call("yesMenu_Click", null, null);
 				See(app, "got [Y]");
-				Assert.Same(app.Get("chatMenu"), Ui.Run(() => app.Form.Menu));
+				Assert.Same(app.Get("chatMenu"), app.Form.Menu);
 
 				app.Call("nav_prv", "new:an");
 				See(app, "Pick");
@@ -209,10 +192,10 @@ namespace Viewer.Tests
 				app.Wait(() => list.Items.Count == 2, "list for a");
 				Assert.Equal("apple", list.Items[0].Text);
 				Type(app, "av");
-				Assert.Equal("avocado", Ui.Run(() => list.Items.Count == 1 ? list.Items[0].Text : null));
+				Assert.Equal("avocado", list.Items.Count == 1 ? list.Items[0].Text : null);
 				app.Call("DoSend");
 				Msg(app, "You must select an item from the list");
-				Ui.Run(() => list.Items[0].Selected = true);
+				list.Items[0].Selected = true;
 				app.Call("DoSend");
 				See(app, "got [avocado]");
 			}
@@ -256,7 +239,7 @@ namespace Viewer.Tests
 			using (App app = new App(Alice + "bob,Bob,@1,@2,default.wav,1,0,0,1\n"))
 			{
 				app.SignIn(MainMode.Menu);
-				MainForm bob = Second("bob,bob\n" + App.AddContact + "alice,Alice,@1,@2,default.wav,1,0,0,1\n");
+				MainForm bob = App.Second("bob,bob\n" + App.AddContact + "alice,Alice,@1,@2,default.wav,1,0,0,1\n");
 				try
 				{
 					RichTextBox mine = app.Get("richTextBox") as RichTextBox;
@@ -265,7 +248,7 @@ namespace Viewer.Tests
 
 					Ui.Call(bob, "MainForm_KeyPress", null, new KeyPressEventArgs('1'));
 					Assert.True(bob.Busy);
-					Select(app.Form, 1);
+					App.Open(app.Form, 1);
 					See(app, "busy at present");
 					Ui.Pump(300);
 					Assert.False(mine.IsEnabled);
@@ -274,9 +257,9 @@ namespace Viewer.Tests
 					Assert.Equal(MainMode.Menu, app.Mode);
 
 					Ui.Call(bob, "MainForm_KeyPress", null, new KeyPressEventArgs('1'));
-					Select(app.Form, 1);
+					App.Open(app.Form, 1);
 					app.Wait(() => mine.IsEnabled, "real-time input at alice");
-					Select(bob, 1);
+					App.Open(bob, 1);
 					app.Wait(() => his.IsEnabled, "real-time input at bob");
 
 					Write(mine, "hi bob");
@@ -404,7 +387,7 @@ namespace Viewer.Tests
 
 				Key(app, '2');
 				See(app, "BUY 3,svc");
-				Assert.Equal("Add a LANDELOR", Ui.Run(() => app.Form.Text));
+				Assert.Equal("Add a LANDELOR", app.Form.Text);
 			}
 		}
 	}

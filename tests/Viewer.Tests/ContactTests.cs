@@ -9,20 +9,13 @@ namespace Viewer.Tests
 {
 	public class ContactTests
 	{
-		const string Svc = "svc,Svc,@1,@2,default.wav,1,0,0,0\n";
 
 		static App Chat(string rules)
 		{
-			App app = new App("alice,alice\n" + App.AddContact + Svc, "svc", rules);
+			App app = new App("alice,alice\n" + App.AddContact + App.Svc, "svc", rules);
 			app.SignIn(MainMode.Menu);
-			Open(app, 1);
+			App.Open(app.Form, 1);
 			return app;
-		}
-
-		static void Open(App app, int item)
-		{
-			Select(app, item);
-			app.Call("mainView_ItemActivate", null, null);
 		}
 
 		static void Select(App app, int item)
@@ -41,7 +34,7 @@ namespace Viewer.Tests
 
 		static string Item(App app, int i)
 		{
-			return Ui.Run(() => (app.Get("mainView") as ListView).Items[i].Text);
+			return (app.Get("mainView") as ListView).Items[i].Text;
 		}
 
 		[Fact]
@@ -81,13 +74,13 @@ namespace Viewer.Tests
 					}
 					File.Copy(Path.Combine(App.Folder, "sound", "default.wav"), Path.Combine(App.Data, "files", "ding.wav"));
 					app.SignIn(MainMode.Menu);
-					Open(app, 0);
+					App.Open(app.Form, 0);
 					app.Wait(() => app.Shown.Contains("Id:"), "add page");
-					Ui.Run(() => (app.Get("textBox") as TextBox).Text = "news");
+					(app.Get("textBox") as TextBox).Text = "news";
 					app.Call("DoSend");
 					app.Wait(() => Array.TrueForAll(made, f => File.Exists(Path.Combine(App.Folder, f)))
 						&& Array.IndexOf(Contacts(), "news,news,on.png,off.png,ding.wav,1,0,0,0") >= 0, "icons, sound and dir.txt");
-					app.Wait(() => Ui.Run(() => (app.Get("mainView") as ListView).Items.Count) == 2, "contact listed");
+					app.Wait(() => (app.Get("mainView") as ListView).Items.Count == 2, "contact listed");
 					Assert.Equal("news", Item(app, 1));
 				}
 				finally
@@ -146,7 +139,7 @@ namespace Viewer.Tests
 		[Fact]
 		public void KeysClearTheCacheAndToggleBusyAndMute()
 		{
-			using (App app = new App("alice,alice\n" + App.AddContact + Svc))
+			using (App app = new App("alice,alice\n" + App.AddContact + App.Svc))
 			{
 				app.SignIn(MainMode.Menu);
 				Database db = app.Get("my_db") as Database;
@@ -171,11 +164,11 @@ namespace Viewer.Tests
 			bool stopped = false;
 			try
 			{
-				using (App app = new App("alice,alice\n" + App.AddContact + Svc, "svc", "met:sectreq:#home\tpat:#home,,r,Home<resp t=none/>  \n"))
+				using (App app = new App("alice,alice\n" + App.AddContact + App.Svc, "svc", "met:sectreq:#home\tpat:#home,,r,Home<resp t=none/>  \n"))
 				{
 					(app.Get("prefs") as Prefs).ReconnInterval = 1;
 					app.SignIn(MainMode.Menu);
-					Open(app, 1);
+					App.Open(app.Form, 1);
 					app.Wait(() => app.Shown.Contains("Home"), "home page");
 					Control panel = app.Get("reconPanel") as Control;
 					Func<bool> reconnecting = () => panel.Visible && app.Form.Menu == app.Get("reconMenu");
@@ -246,7 +239,7 @@ namespace Viewer.Tests
 				Label msg = app.Get("msgLabel") as Label;
 				app.Call("chatCtl_LinkNavEvent", "p1");
 				app.Wait(() => msg.Visible && msg.Text.Contains("FIRST"), "preview");
-				Ui.Run(() => msg.Visible = false);
+				msg.Visible = false;
 				app.Call("chatCtl_LinkNavEvent", "p1");
 				Assert.True(msg.Visible);
 			}

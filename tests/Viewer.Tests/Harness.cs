@@ -17,9 +17,6 @@ namespace Viewer.Tests
 	/// </summary>
 	public static class Ui
 	{
-		public static T Run<T>(Func<T> f) { return f(); }
-		public static void Run(Action a) { a(); }
-
 		public static void Wait(Func<bool> cond, string what)
 		{
 			DateTime end = DateTime.Now.AddSeconds(15);
@@ -93,11 +90,6 @@ namespace Viewer.Tests
 			throw new MissingMemberException(o.GetType().Name, name);
 		}
 
-		public static void Set(object o, string name, object v)
-		{
-			o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).SetValue(o, v);
-		}
-
 		public static object Call(object o, string name, params object[] args)
 		{
 			foreach (MethodInfo m in o.GetType().GetMethods(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance))
@@ -151,6 +143,8 @@ namespace Viewer.Tests
 		public static readonly string Data = Path.Combine(Folder, "server-data");
 		/// <summary>The built-in "add" contact's line in dir.txt.</summary>
 		public const string AddContact = "add,Add a LANDELOR,@0,@2,default.wav,0,0,0,0\n";
+		/// <summary>The service svc as the second contact's line in dir.txt.</summary>
+		public const string Svc = "svc,Svc,@1,@2,default.wav,1,0,0,0\n";
 		/// <summary>One stand-in for the whole run; it reads its data folder at each request.</summary>
 		public static StandInServer Server;
 		public MainForm Form;
@@ -190,13 +184,33 @@ namespace Viewer.Tests
 
 		public static MainForm NewForm()
 		{
-			return Ui.Run(() => { MainForm f = new MainForm(); f.Show(); return f; });
+			MainForm f = new MainForm();
+			f.Show();
+			return f;
 		}
 
-		public object Get(string name) { return Ui.Run(() => Ui.Get(Form, name)); }
-		public object Call(string name, params object[] args) { return Ui.Run(() => Ui.Call(Form, name, args)); }
+		/// <summary>A second program signed in as the member whose dir.txt is dir.</summary>
+		public static MainForm Second(string dir)
+		{
+			File.WriteAllText(Path.Combine(Folder, "dir.txt"), dir);
+			MainForm f = NewForm();
+			Ui.Call(f, "signInMenu_Click", null, null);
+			Ui.Wait(() => f.Mode == MainMode.Menu, "second sign in");
+			return f;
+		}
+
+		/// <summary>Starts the chat with contact i of f's list, as Enter or a tap on it does.</summary>
+		public static void Open(MainForm f, int i)
+		{
+			foreach (ListViewItem item in (Ui.Get(f, "mainView") as ListView).Items)
+				item.Selected = item.Index == i;
+			Ui.Call(f, "mainView_ItemActivate", null, null);
+		}
+
+		public object Get(string name) { return Ui.Get(Form, name); }
+		public object Call(string name, params object[] args) { return Ui.Call(Form, name, args); }
 		public void Wait(Func<bool> cond, string what) { Ui.Wait(cond, what); }
-		public MainMode Mode { get { return Ui.Run(() => Form.Mode); } }
+		public MainMode Mode { get { return Form.Mode; } }
 
 		/// <summary>Signs in from the sign screen's menu and waits for the screen it leads to.</summary>
 		public void SignIn(MainMode expected)
@@ -207,12 +221,12 @@ namespace Viewer.Tests
 
 		public string Shown
 		{
-			get { return Ui.Run(() => (Ui.Get(Form, "chatCtl") as MyBrowser).CurrPageHtml) ?? ""; }
+			get { return (Ui.Get(Form, "chatCtl") as MyBrowser).CurrPageHtml ?? ""; }
 		}
 
 		public void Dispose()
 		{
-			Ui.Run(() => Form.Close());
+			Form.Close();
 		}
 	}
 }

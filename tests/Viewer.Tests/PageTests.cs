@@ -24,18 +24,8 @@ namespace Viewer.Tests
 
 		static void Start(App app, string shown)
 		{
-			(app.Get("mainView") as ListView).Items[1].Selected = true;
-			app.Call("mainView_ItemActivate", null, null);
+			App.Open(app.Form, 1);
 			app.Wait(() => app.Shown.Contains(shown), shown);
-		}
-
-		static MainForm SignInSecond(string dir)
-		{
-			File.WriteAllText(Path.Combine(App.Folder, "dir.txt"), dir);
-			MainForm f = App.NewForm();
-			Ui.Call(f, "signInMenu_Click", null, null);
-			Ui.Wait(() => f.Mode == MainMode.Menu, "second sign in");
-			return f;
 		}
 
 		static byte[] Picture(Color c, ImageFormat format)
@@ -164,7 +154,7 @@ namespace Viewer.Tests
 		{
 			using (App app = Member("x", ""))
 			{
-				MainForm bob = SignInSecond("bob,bob\n" + App.AddContact + "alice,Alice,@1,@2,default.wav,1,0,0,1\n");
+				MainForm bob = App.Second("bob,bob\n" + App.AddContact + "alice,Alice,@1,@2,default.wav,1,0,0,1\n");
 				try
 				{
 					Network net = Ui.Get(bob, "net") as Network;
@@ -239,7 +229,7 @@ namespace Viewer.Tests
 				Assert.StartsWith("This user is not signed in.", warned);
 				app.Wait(() => (Ui.Get(App.Server, "stored") as IDictionary).Contains("bob"), "alert stored for bob");
 
-				MainForm bob = SignInSecond("bob,bob\n" + App.AddContact + "alice,Alice,@1,@2,default.wav,1,0,0,1\n");
+				MainForm bob = App.Second("bob,bob\n" + App.AddContact + "alice,Alice,@1,@2,default.wav,1,0,0,1\n");
 				try
 				{
 					Ui.Wait(() => Alerts(bob).Count == 1, "bob's alert");

@@ -29,8 +29,8 @@ namespace Viewer.Tests
 				app.Call("DoPrefs");
 
 				MainForm second = App.NewForm();
-				Prefs p = Ui.Run(() => Ui.Get(second, "prefs") as Prefs);
-				Ui.Run(() => second.Close());
+				Prefs p = Ui.Get(second, "prefs") as Prefs;
+				second.Close();
 				Assert.Equal("Back &lt;soon&gt;", p.BusyMsg);
 			}
 		}
@@ -41,9 +41,9 @@ namespace Viewer.Tests
 			using (App app = new App("alice,alice\n" + App.AddContact))
 			{
 				app.SignIn(MainMode.Menu);
-				Assert.Equal("My LANDELOR's", Ui.Run(() => app.Form.Text));
+				Assert.Equal("My LANDELOR's", app.Form.Text);
 				ListView contacts = app.Get("mainView") as ListView;
-				Assert.Equal("Add a LANDELOR", Ui.Run(() => contacts.Items[0].Text));
+				Assert.Equal("Add a LANDELOR", contacts.Items[0].Text);
 			}
 		}
 
@@ -68,7 +68,7 @@ namespace Viewer.Tests
 			{
 				app.SignIn(MainMode.Chat);
 				app.Wait(() => app.Shown.Contains("Name:"), "lobby page");
-				Ui.Run(() => (app.Get("textBox") as TextBox).Text = "carol");
+				(app.Get("textBox") as TextBox).Text = "carol";
 				app.Call("DoSend");
 				app.Wait(() => app.Form.Mode == MainMode.Menu, "contacts after signup");
 				Assert.StartsWith("carol,pwcarol", File.ReadAllText(Path.Combine(App.Folder, "dir.txt")));

@@ -83,7 +83,6 @@ namespace Viewer
 			// 
 			// okBtn
 			// 
-			this.okBtn.DialogResult = System.Windows.Forms.DialogResult.OK;
 			this.okBtn.Location = new System.Drawing.Point(14, 155);
 			this.okBtn.Size = new System.Drawing.Size(72, 22);
 			this.okBtn.Text = "OK";
@@ -171,7 +170,8 @@ namespace Viewer
 
 		private void PrefsForm_Load(object sender, System.EventArgs e)
 		{
-			busyTxt.Text = prefs.BusyMsg;
+			// The stored reply is escaped; the box shows what was typed.
+			busyTxt.Text = prefs.BusyMsg.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&amp;", "&");
 			int idx = 0;
 			foreach(int val in sizes)
 			{

@@ -126,6 +126,7 @@ public class MainForm : System.Windows.Forms.Form
 		this.KeyPress+=new KeyPressEventHandler(MainForm_KeyPress);
 		mainView.KeyPress+=new KeyPressEventHandler(MainForm_KeyPress);
 		incomingView.KeyPress+=new KeyPressEventHandler(MainForm_KeyPress);
+		signView.KeyPress+=new KeyPressEventHandler(MainForm_KeyPress);
 
 		richTextBox.Initialize();
 		richTextBox.NextInfoChanged+=new NextInfoChangedEvent(richTextBox_NextInfoChanged);
@@ -489,6 +490,7 @@ public class MainForm : System.Windows.Forms.Form
 			// openMenu
 			// 
 			this.openMenu.Text = "Open Message...";
+			this.openMenu.Click += new System.EventHandler(this.incomingView_ItemActivate);
 			// 
 			// delMsgMenu
 			// 
@@ -1026,6 +1028,7 @@ public class MainForm : System.Windows.Forms.Form
 		{
 			prefs.Save();
 		}
+		pf.Dispose();
 	}
 
 	private void ShowMsg(string msg)
@@ -1328,6 +1331,10 @@ public class MainForm : System.Windows.Forms.Form
 			{
 				chatCtl.NewPage(page as Page);
 				chatCtl.Flush();
+				if(chatCtl.TextInputEnabled)
+				{
+					chatCtl.JumpToEnd();
+				}
 
 				CheckTheCanvas();
 				CheckForDownloads(page);
@@ -1885,6 +1892,7 @@ public class MainForm : System.Windows.Forms.Form
 					cost_text);
 
 			DialogResult dr=confirm.ShowDialog();
+			confirm.Dispose();
 
 			if(dr==DialogResult.Yes)
 			{
@@ -2489,7 +2497,7 @@ public class MainForm : System.Windows.Forms.Form
 				chatCtl.Height=chatCtl.LayoutHeight;
 
 				canvasCtl.Top=chatCtl.Height;
-				canvasCtl.Height=this.Height-canvasCtl.Top;
+				canvasCtl.Height=this.ClientSize.Height-canvasCtl.Top;
 			}
 		}
 		else
@@ -2500,7 +2508,7 @@ public class MainForm : System.Windows.Forms.Form
 				{
 					chatCtl.Height=chatCtl.LayoutHeight;
 					canvasCtl.Top=chatCtl.Height;
-					canvasCtl.Height=this.Height-canvasCtl.Top;
+					canvasCtl.Height=this.ClientSize.Height-canvasCtl.Top;
 					canvasCtl.BringToFront();
 					canvasCtl.Show((the_canvas=page_canvas));
 					return;
@@ -2911,12 +2919,6 @@ public class MainForm : System.Windows.Forms.Form
 
 					html=doc.DocumentNode.PatchTag(resp_node);
 				}
-
-				html=","+html;
-			}
-			else
-			{
-				html=startparam_attr.Value+","+html;
 			}
 		}
 		catch(NullReferenceException)
@@ -2940,6 +2942,7 @@ public class MainForm : System.Windows.Forms.Form
 			string dest_path=Path.Combine(myDocs,sif.filename+".jpg");
 			File.Copy(last_img_file,dest_path,true);
 		}
+		sif.Dispose();
 	}
 
 	private void textBox_TextChanged(object sender, EventArgs e)
@@ -3503,6 +3506,7 @@ public class MainForm : System.Windows.Forms.Form
 
 			mainView.Items[pos].Text=landelor.disp;
 		}
+		ss.Dispose();
 	}
 
 	private void delMsgMenu_Click(object sender, System.EventArgs e)
@@ -3585,7 +3589,9 @@ public class MainForm : System.Windows.Forms.Form
 			sf=new SelUserForm(my_db,largeIconList);
 		}
 
-		if(sf.ShowDialog()==DialogResult.OK)
+		DialogResult dr=sf.ShowDialog();
+		sf.Dispose();
+		if(dr==DialogResult.OK)
 		{
 			if(!sf.selection.online)
 			{
@@ -3657,6 +3663,7 @@ public class MainForm : System.Windows.Forms.Form
 			richTextBox.FontSize=fsf.size;
 			richTextBox.FontColor=fsf.color;
 		}
+		fsf.Dispose();
 	}
 
 	private void attachPictMenu_Click(object sender, EventArgs e)
@@ -3689,6 +3696,7 @@ public class MainForm : System.Windows.Forms.Form
 				chatCtl.Show();
 			}
 		}
+		sif.Dispose();
 
 		chatCtl.Enabled=true;
 	}

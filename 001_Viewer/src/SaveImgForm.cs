@@ -63,7 +63,6 @@ namespace Viewer
 			// 
 			// okBtn
 			// 
-			this.okBtn.DialogResult = System.Windows.Forms.DialogResult.OK;
 			this.okBtn.Location = new System.Drawing.Point(23, 170);
 			this.okBtn.Size = new System.Drawing.Size(72, 22);
 			this.okBtn.Text = "OK";

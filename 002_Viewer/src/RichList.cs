@@ -375,6 +375,20 @@ namespace Viewer {
 			base.OnMouseUp(e);
 		}
 
+		protected override bool IsInputKey(Keys keyData)
+		{
+			// The keys OnKeyDown handles belong to the list, not to dialog navigation.
+			switch (keyData) {
+			case Keys.Up:
+			case Keys.Down:
+			case Keys.Left:
+			case Keys.Right:
+			case Keys.Enter:
+				return true;
+			}
+			return base.IsInputKey(keyData);
+		}
+
 		protected override void OnKeyDown(KeyEventArgs e) 
 		{
 			switch (e.KeyCode) {

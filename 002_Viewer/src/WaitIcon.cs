@@ -54,7 +54,7 @@ namespace Viewer
         {
             Top = 0;
             // Parent must be set first. The icon sits at the parent's top-right corner.
-            Left = Parent.Width - Width;
+            Left = Parent.ClientSize.Width - Width;
             BringToFront();
             base.Show();
             show_depth++;

@@ -289,6 +289,13 @@ namespace OpenNETCF.Windows.Forms
 			return k == Keys.Up || k == Keys.Down || k == Keys.Return || base.IsInputKey(k);
 		}
 
+		// Like the device's page viewer, raises no KeyPress of its own: MyBrowser makes them from key releases.
+		protected override bool ProcessKeyEventArgs(ref Message m)
+		{
+			const int WM_CHAR = 0x0102;
+			return m.Msg == WM_CHAR || base.ProcessKeyEventArgs(ref m);
+		}
+
 		protected override void OnKeyDown(KeyEventArgs e)
 		{
 			if (e.KeyCode == Keys.Up || e.KeyCode == Keys.Down) {

@@ -2,6 +2,7 @@
 #include <errno.h>
 #include <stdio.h>
 #include <string.h>
+#include <sys/stat.h>
 
 #define IOCTL_HAL_GET_DEVICEID 16842836u
 #define ERROR_NOT_SUPPORTED 50
@@ -66,12 +67,13 @@ int PlaySound(const unsigned char *buf, void *hmod, int flags)
 	return 1;
 }
 
-/* CSIDL_PERSONAL is the device's My Documents; nothing is created. */
+/* CSIDL_PERSONAL is the device's My Documents, which the device always has: made when missing. */
 int SHGetSpecialFolderPath(int owner, char *path, int folder, int create)
 {
 	(void)owner; (void)create;
 	if (folder != 5)
 		return 0;
 	strcpy(path, "/My Documents");
+	mkdir(path, 0755);
 	return 1;
 }

@@ -78,6 +78,7 @@ namespace Viewer.Tests
 				See(app, "HOMEBODY");
 				See(app, "THREE");
 				Assert.Equal("Svc", app.Form.Text);
+				Assert.Equal(app.Form.ClientSize.Width, (app.Get("wait_icon") as WaitIcon).Right);
 				Key(app, '1');
 				See(app, "APPENDED");
 				Key(app, '2');
@@ -170,6 +171,8 @@ namespace Viewer.Tests
 				See(app, "Colour?");
 				Key(app, 'b');
 				See(app, "got [blue]");
+				app.Call("nav_prv", "new:num");
+				Assert.True((app.Get("textBox") as TextBox).Visible);
 
 				app.Call("nav_prv", "new:yn");
 				See(app, "Go on?");
@@ -290,7 +293,10 @@ namespace Viewer.Tests
 			Idle(app);
 			if (i >= 0)
 				l.Selection = i;
-			Ui.Call(l, "OnKeyDown", new KeyEventArgs(k));
+			// Dialog keys are taken before the list sees them, unless the list claims them.
+			Message m = Message.Create(l.Handle, 0x100, (IntPtr)(int)k, IntPtr.Zero);
+			if (!l.PreProcessMessage(ref m))
+				Ui.Call(l, "OnKeyDown", new KeyEventArgs(k));
 		}
 
 		[Fact]

@@ -248,13 +248,15 @@ namespace Viewer.Tests
 		[Fact]
 		public void DialAndWebLinksReachThePhoneAndTheBrowser()
 		{
-			using (App app = new App("alice,alice\n" + App.AddContact))
+			using (App app = Chat("met:sectreq:#home\tpat:#home,,r,Call us<resp t=choice><option key=9 go=dial:5557777></resp>  \n"))
 			{
+				app.Wait(() => app.Shown.Contains("Call us") && !(app.Get("wait_icon") as WaitIcon).Showing, "choice page");
 				TextWriter was = Console.Out;
 				StringWriter seen = new StringWriter();
 				Console.SetOut(seen);
 				try
 				{
+					app.Press(Keys.D9);
 					app.Call("nav_prv", "dial:5551234");
 					app.Call("nav_prv", "web:http://127.0.0.1/x");
 				}
@@ -262,7 +264,7 @@ namespace Viewer.Tests
 				{
 					Console.SetOut(was);
 				}
-				Assert.Equal("dial 5551234\niexplore.exe http://127.0.0.1/x\n", seen.ToString().Replace("\r", ""));
+				Assert.Equal("dial 5557777\ndial 5551234\niexplore.exe http://127.0.0.1/x\n", seen.ToString().Replace("\r", ""));
 			}
 		}
 	}

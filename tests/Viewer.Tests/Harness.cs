@@ -207,6 +207,22 @@ namespace Viewer.Tests
 			Ui.Call(f, "mainView_ItemActivate", null, null);
 		}
 
+		/// <summary>A digit key typed on the page as the message loop hands it on: down, char and up, each
+		/// to the program's message filter first and, when it lets it pass, to the page viewer.</summary>
+		public void Press(Keys digit)
+		{
+			MyBrowser b = Get("chatCtl") as MyBrowser;
+			foreach (int msg in new int[] { 0x100, 0x102, 0x101 })
+			{
+				Microsoft.WindowsCE.Forms.Message m = new Microsoft.WindowsCE.Forms.Message();
+				m.HWnd = b.Handle;
+				m.Msg = msg;
+				m.WParam = (IntPtr)(msg == 0x102 ? '0' + (digit - Keys.D0) : (int)digit);
+				if (!b.PreFilterMessage(ref m))
+					Ui.Call(b, "WndProc", Message.Create(b.Handle, msg, m.WParam, IntPtr.Zero));
+			}
+		}
+
 		public object Get(string name) { return Ui.Get(Form, name); }
 		public object Call(string name, params object[] args) { return Ui.Call(Form, name, args); }
 		public void Wait(Func<bool> cond, string what) { Ui.Wait(cond, what); }

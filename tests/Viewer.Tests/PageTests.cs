@@ -67,15 +67,21 @@ namespace Viewer.Tests
 				Assert.Equal(png, File.ReadAllBytes(cached));
 				Assert.Contains("file://" + cached, app.Shown);
 
-				Directory.CreateDirectory(MyDocs);
+				// As on a fresh machine, where the stand-in makes My Documents when asked for it.
+				if (Directory.Exists(MyDocs) && Directory.GetFileSystemEntries(MyDocs).Length == 0)
+					Directory.Delete(MyDocs);
 				string saved = Path.Combine(MyDocs, "pagetests12.jpg");
 				File.Delete(saved);
+				DialogResult unnamed = DialogResult.OK;
 				Ui.OnDialog<SaveImgForm>(f =>
 				{
+					(Ui.Get(f, "okBtn") as Button).PerformClick();
+					unnamed = f.DialogResult;
 					(Ui.Get(f, "textBox") as TextBox).Text = "pagetests12";
 					(Ui.Get(f, "okBtn") as Button).PerformClick();
 				});
 				app.Call("nav_prv", "go:saveimg");
+				Assert.Equal(DialogResult.None, unnamed);
 				try { Assert.Equal(png, File.ReadAllBytes(saved)); }
 				finally { File.Delete(saved); }
 			}
@@ -91,6 +97,7 @@ namespace Viewer.Tests
 				Start(app, "Over canvas");
 				app.Wait(() => app.Get("the_canvas") != null, "canvas shown");
 				Assert.True((app.Get("canvasCtl") as Control).Visible);
+				Assert.Equal(app.Form.ClientSize.Height, (app.Get("canvasCtl") as Control).Bottom);
 				Assert.Equal(Color.Red.ToArgb(), Pixel(app, 40, 15).ToArgb());
 				Color line = Pixel(app, 70, 70);
 				Assert.True(line.B > 200 && line.R < 60, line.ToString());
@@ -142,7 +149,7 @@ namespace Viewer.Tests
 				app.Call("incomingMenu_Click", null, null);
 				Assert.Equal(MainMode.Incoming, app.Mode);
 				alerts.Items[0].Selected = true;
-				app.Call("incomingView_ItemActivate", null, null);
+				(app.Get("openMenu") as MenuItem).PerformClick();
 				Assert.Equal(MainMode.Chat, app.Mode);
 				Assert.Contains("Alert from demo", app.Shown);
 				app.Wait(() => app.Shown.Contains("Restarted again"), "chat restarted with startparam");
@@ -190,7 +197,7 @@ namespace Viewer.Tests
 		[Fact]
 		public void SavePageStoresTheShownPageAsAnAlert()
 		{
-			using (App app = Member("<title>Saved page</title>Keep this text<resp t=none/>", ""))
+			using (App app = Member("<meta startparam=sp><title>Saved page</title>Keep this text<resp t=none/>", ""))
 			{
 				Start(app, "Keep this text");
 				app.Call("saveMenu_Click", null, null);
@@ -202,7 +209,7 @@ namespace Viewer.Tests
 				Assert.Equal(2, AlertFiles());
 				Alert a = Alerts(app.Form)[1] as Alert;
 				Assert.Equal("demo", a.From.id);
-				Assert.Contains("Keep this text", a.Msg);
+				Assert.Equal(app.Shown, a.Msg);
 			}
 		}
 

@@ -11,26 +11,33 @@ namespace Viewer.Tests
 		{
 			using (App app = new App(null))
 			{
-				string refused = null;
+				string refused = null, reopened = null;
+				DialogResult after_refusal = DialogResult.OK;
 				Ui.OnDialog<PrefsForm>(pf =>
 				{
 					Ui.OnMessageBox(DialogResult.OK, text => refused = text);
 					(Ui.Get(pf, "busyTxt") as TextBox).Text = "ab";
+					(Ui.Get(pf, "reconCombo") as ComboBox).SelectedIndex = 2;
 					(Ui.Get(pf, "okBtn") as Button).PerformClick();
-				});
-				app.Call("DoPrefs");
-				Assert.Equal("Busy Message is too short", refused);
-				Assert.False(File.Exists(Path.Combine(App.Folder, "prefs.txt")) && File.ReadAllText(Path.Combine(App.Folder, "prefs.txt")).StartsWith("ab"));
-				Ui.OnDialog<PrefsForm>(pf =>
-				{
+					after_refusal = pf.DialogResult;
 					(Ui.Get(pf, "busyTxt") as TextBox).Text = "Back <soon>";
 					(Ui.Get(pf, "okBtn") as Button).PerformClick();
 				});
 				app.Call("DoPrefs");
+				Assert.Equal("Busy Message is too short", refused);
+				Assert.Equal(DialogResult.None, after_refusal);
 
 				MainForm second = App.NewForm();
 				Prefs p = Ui.Get(second, "prefs") as Prefs;
+				Ui.OnDialog<PrefsForm>(pf =>
+				{
+					reopened = (Ui.Get(pf, "busyTxt") as TextBox).Text;
+					(Ui.Get(pf, "okBtn") as Button).PerformClick();
+				});
+				Ui.Call(second, "DoPrefs");
 				second.Close();
+				Assert.Equal("Back <soon>", reopened);
+				Assert.Equal(180, p.ReconnInterval);
 				Assert.Equal("Back &lt;soon&gt;", p.BusyMsg);
 			}
 		}
@@ -40,7 +47,8 @@ namespace Viewer.Tests
 		{
 			using (App app = new App("alice,alice\n" + App.AddContact))
 			{
-				app.SignIn(MainMode.Menu);
+				Ui.Call(app.Get("signView"), "OnKeyPress", new KeyPressEventArgs('1'));
+				app.Wait(() => app.Mode == MainMode.Menu, "sign in by key 1");
 				Assert.Equal("My LANDELOR's", app.Form.Text);
 				ListView contacts = app.Get("mainView") as ListView;
 				Assert.Equal("Add a LANDELOR", contacts.Items[0].Text);

@@ -3564,6 +3564,7 @@ public class MainForm : System.Windows.Forms.Form
 
 		key_options=null;
 		this.Menu=chatMenu;
+		sendMenu.Text=chatCtl.CanGoBack?backStr.Text:exitStr.Text;
 	}
 
 	private void noMenu_Click(object sender, EventArgs e)
@@ -3572,6 +3573,7 @@ public class MainForm : System.Windows.Forms.Form
 
 		key_options=null;
 		this.Menu=chatMenu;
+		sendMenu.Text=chatCtl.CanGoBack?backStr.Text:exitStr.Text;
 	}
 
 	private void fwdMenu_Click(object sender, EventArgs e)

@@ -407,6 +407,14 @@ namespace Viewer {
         }
 
         public void EnsureLineBreak() {
+            // The next line of a real-time chat starts on a line of its own.
+            if (curr_page == null || !curr_page.HasChildNodes)
+                return;
+            if ((curr_page.ChildNodes[curr_page.ChildNodes.Count - 1] as HtmlNode).Name != "br") {
+                HtmlNode br = new HtmlNode ();
+                br.Name = "br";
+                curr_page.AppendChild (br);
+            }
         }
 
         // This is enabled when we're viewing an embedded image and just using the

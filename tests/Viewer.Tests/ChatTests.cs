@@ -146,6 +146,19 @@ namespace Viewer.Tests
 			using (App app = Open(rules))
 			{
 				See(app, "Name?");
+				// A yes/no sub-page, answered, left, and opened again from the cache.
+				for (int i = 0; i < 2; i++)
+				{
+					app.Call("nav_prv", "new:yn");
+					See(app, "Go on?");
+					Assert.Same(app.Get("yesNoMenu"), app.Form.Menu);
+					Idle(app);
+					app.Call("yesMenu_Click", null, null);
+					See(app, "got [Y]");
+					Assert.Same(app.Get("chatMenu"), app.Form.Menu);
+					Assert.Equal((app.Get("backStr") as MenuItem).Text, (app.Get("sendMenu") as MenuItem).Text);
+					app.Call("sendMenu_Click", null, null);
+				}
 				Assert.Equal("bob", (app.Get("textBox") as TextBox).Text);
 				app.Call("DoSend");
 				See(app, "got [bob]");
@@ -173,14 +186,6 @@ namespace Viewer.Tests
 				See(app, "got [blue]");
 				app.Call("nav_prv", "new:num");
 				Assert.True((app.Get("textBox") as TextBox).Visible);
-
-				app.Call("nav_prv", "new:yn");
-				See(app, "Go on?");
-				Assert.Same(app.Get("yesNoMenu"), app.Form.Menu);
-				Idle(app);
-				app.Call("yesMenu_Click", null, null);
-				See(app, "got [Y]");
-				Assert.Same(app.Get("chatMenu"), app.Form.Menu);
 
 				app.Call("nav_prv", "new:an");
 				See(app, "Pick");
@@ -268,10 +273,15 @@ namespace Viewer.Tests
 					Write(mine, "hi bob");
 					app.Call("DoSend");
 					app.Wait(() => bobShown().Contains("hi bob"), "bob sees alice's line");
+					Write(mine, "second line");
+					app.Call("DoSend");
+					app.Wait(() => bobShown().Contains("second line"), "bob sees alice's second line");
+					Assert.Contains("hi bob<br/>second line<br/>", bobShown());
 					Assert.Contains("hi bob", app.Shown);
 					Write(his, "hi alice");
 					Ui.Call(bob, "DoSend");
 					See(app, "hi alice");
+					Assert.DoesNotContain("<br/><br/>", app.Shown);
 				}
 				finally { bob.Close(); }
 			}

@@ -21,7 +21,7 @@ namespace Viewer
 		private int[] sizes = {5, 10, 20, 40};
 		private System.Windows.Forms.ComboBox reconCombo;
 		private System.Windows.Forms.Label label5;
-		private int[] secs = { 5, 60, 180, 300 };
+		private int[] secs = { 15, 60, 180, 300 };
 
 		public PrefsForm(Prefs p)
 		{

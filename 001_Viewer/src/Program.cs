@@ -1476,7 +1476,7 @@ public class MainForm : System.Windows.Forms.Form
 							}
 						}
 					}
-					else if(packet.IsCommand)
+					else if(packet.IsCommand && my_db[packet.from]!=null)
 					{
 						ProcessSysCmd(packet.msg.Substring(4));
 					}
@@ -1980,6 +1980,12 @@ public class MainForm : System.Windows.Forms.Form
 
 	private void ExpireSectEvent(ExpireEntry e)
 	{
+		if(InvokeRequired)
+		{
+			BeginInvoke(new ExpireAction(ExpireSectEvent),new object[]{e});
+			return;
+		}
+
 		LANDELOR s=e.data as LANDELOR;
 		Hashtable cache=s.cache;
 
@@ -3132,25 +3138,26 @@ public class MainForm : System.Windows.Forms.Form
 			gra.Clear(Color.Black);
 			Font f=new Font(FontFamily.GenericSansSerif,9,FontStyle.Regular);
 
-			gra.DrawString("Image: ",f,new SolidBrush(Color.White),1,6);
+			gra.DrawString("Image: ",f,Brushes.White,1,6);
 
 			int img_offset=(int)gra.MeasureString("Image: ",f).Width;
 			Rectangle border=new Rectangle(img_offset+3,2,0,
 				progressBox.Height-4);
 			border.Width=progressBox.Width-border.Left-5;
 			
-			gra.FillRectangle(new SolidBrush(Color.LightGray),border);
+			gra.FillRectangle(Brushes.LightGray,border);
 			
 			if(item.totalwork<0)
 			{
 				gra.DrawString("Connecting...",f,
-					new SolidBrush(Color.Red),border.Left+2,6);
+					Brushes.Red,border.Left+2,6);
 			}
 			else
 			{
 				border.Width=(item.workdone*border.Width)/item.totalwork;
-				gra.FillRectangle(new SolidBrush(Color.Red),border);
+				gra.FillRectangle(Brushes.Red,border);
 			}
+			f.Dispose();
 		}
 
 		Invoke(new EventHandler(this.UpdateProgressEvent));
@@ -3181,7 +3188,8 @@ public class MainForm : System.Windows.Forms.Form
 		{
 			using(MemoryStream ms=new MemoryStream(item.bytes))
 			{
-				adBox.Image=new Bitmap(ms);
+				Bitmap fun=new Bitmap(ms);
+				Invoke(new EventHandler(delegate(object sender,EventArgs e){adBox.Image=fun;}));
 			}
 		}
 	}
@@ -3473,6 +3481,11 @@ public class MainForm : System.Windows.Forms.Form
 
 	private void removeMenu_Click(object sender, System.EventArgs e)
 	{
+		if(CurrSel<0)
+		{
+			return;
+		}
+
 		LANDELOR landelor=my_db[CurrSel];
 		if(landelor.id=="add")
 		{

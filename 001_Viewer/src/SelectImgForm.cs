@@ -176,7 +176,8 @@ namespace Viewer
 			listView.LargeImageList = imgList;
 			string root = folders[folderCombo.SelectedIndex];
 			// The scan runs off the UI thread, and results come back through Invoke.
-			ThreadPool.QueueUserWorkItem(RebuildItemsThread, root);
+			// The scan stops once blank_img is no longer the placeholder it was started with.
+			ThreadPool.QueueUserWorkItem(RebuildItemsThread, new object[] { root, blank_img });
 		}
 
 		private void UpdateList(object sender, EventArgs e)
@@ -194,19 +195,19 @@ namespace Viewer
 				}
             }
         }
-        void ScanDir(string folder)
+        void ScanDir(string folder, Bitmap scan_img)
         {
-            ScanFor("*.jpg", folder);
-            ScanFor("*.jpeg", folder);
+            ScanFor("*.jpg", folder, scan_img);
+            ScanFor("*.jpeg", folder, scan_img);
             string[] subFolders = Directory.GetDirectories(folder);
             if (subFolders != null)
                 foreach (string subFolder in subFolders)
-                    ScanDir(subFolder);
+                    ScanDir(subFolder, scan_img);
         }
 
-        void ScanFor(string pattern, string folder)
+        void ScanFor(string pattern, string folder, Bitmap scan_img)
 		{
-            if (blank_img == null)
+            if (blank_img != scan_img)
                 return;
             string[] files = Directory.GetFiles(folder, pattern);
             if (files != null)
@@ -216,6 +217,8 @@ namespace Viewer
                 // half-filled list.
                 lock (names)
                 {
+                    if (blank_img != scan_img)
+                        return;
                     lastidx = names.Count;
                     names.Capacity += files.Length;
                     foreach (string file in files)
@@ -244,15 +247,22 @@ namespace Viewer
                             g.DrawImage(bmp, r, src, GraphicsUnit.Pixel);
                         }
                         bmp.Dispose();
+                        if (blank_img != scan_img)
+                            return;
                         images.Add(img);
                     }
                     catch (ArgumentException)
                     {
+                        // An unreadable file keeps the placeholder, so later thumbnails stay in step.
+                        if (blank_img != scan_img)
+                            return;
+                        images.Add(scan_img);
                     }
 
                     lastidx++;
-                    // Checked again after every file, so closing the form stops the work promptly.
-                    if (blank_img == null)
+                    // Checked again after every file, so closing the form or picking another folder
+                    // stops the work promptly.
+                    if (blank_img != scan_img)
                         return;
                     Invoke(new EventHandler(RedrawList));
                 }
@@ -261,14 +271,15 @@ namespace Viewer
 
 		void RebuildItemsThread(Object param)
 		{
-			string folder = param as string;
+			object[] scan = param as object[];
+			string folder = scan[0] as string;
 			names = new ArrayList();
 			images = new ArrayList();
 			// A missing root folder, such as an absent storage card, ends the scan with an empty
 			// list.
 			try
 			{
-                ScanDir(folder);
+                ScanDir(folder, scan[1] as Bitmap);
 			}
 			catch(DirectoryNotFoundException)
 			{

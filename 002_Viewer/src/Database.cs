@@ -59,7 +59,7 @@ namespace Viewer
 								if (6 < fields.Length)
 								{
 									s.deny_images = fields[6] != "0";
-									s.deny_sounds = fields[7] != "0";
+									s.deny_sounds = 7 < fields.Length && fields[7] != "0";
 								}
 								if (8 < fields.Length)
 									s.is_user = fields[8] != "0";

@@ -56,9 +56,10 @@ namespace Viewer {
 
             // Each call starts another thread, and all threads drain the same queue. This item may
             // therefore be run by a thread started elsewhere.
+            // Counted before the thread starts, so a quick fetch never reads zero as cancellation.
+            Interlocked.Increment(ref ActiveFetches);
             Thread t = new Thread(new ThreadStart(this.FetchThread));
             t.Start();
-            ++ActiveFetches;
             return w;
         }
 
@@ -78,7 +79,7 @@ namespace Viewer {
             }
             // Counted now, but no thread is started. StartQueued must be called before anything
             // runs.
-            ++ActiveFetches;
+            Interlocked.Increment(ref ActiveFetches);
             return w;
         }
 
@@ -194,10 +195,11 @@ namespace Viewer {
                 // Zero means the fetch was cancelled. The thread then stops without completing or
                 // calling back this item, and clears the queue below.
                 if (ActiveFetches == 0) break;
-                if (ActiveFetches > 0) --ActiveFetches;
+                if (ActiveFetches > 0) Interlocked.Decrement(ref ActiveFetches);
 
                 // We are only guaranteed to have a unique obj_id per list
-                fetch_ids.Remove(w.obj_id);
+                lock (this.fetch_queue)
+                    fetch_ids.Remove(w.obj_id);
                 // This is also reached after a not-found or download error. In that case bytes is
                 // null but the item is still marked completed.
                 w.completed = true;
@@ -205,8 +207,9 @@ namespace Viewer {
                // The callback runs on this fetch thread.
                w.cback(w);           
             }
-            // Clear out any queued images, since we are terminating
-            lock (this.fetch_queue) {
+            // Clear out any queued images when the fetches were cancelled; an empty queue ends the
+            // loop with w null, and an item queued meanwhile is left to its own thread.
+            if (w != null) lock (this.fetch_queue) {
                 // Items still queued are dropped here, and their callbacks never run.
                 fetch_queue.Clear();
                 fetch_ids.Clear();

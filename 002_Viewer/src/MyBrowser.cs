@@ -543,7 +543,7 @@ namespace Viewer {
                     ctl.Top = h;
                 }
                 else {
-                    ctl.Top = base.Height-text_input.Height;
+                    ctl.Top = base.Height-ctl.Height;
                 }
                 if (secure_box.Enabled) {
                     secure_box.Top = ctl.Top;

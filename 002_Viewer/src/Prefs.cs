@@ -24,15 +24,16 @@ namespace Viewer
         FileStream fs = File.OpenRead(Path.Combine(folder, "prefs.txt"));
         using (StreamReader sr = new StreamReader(fs))
         {
-          BusyMsg = sr.ReadLine();
+          BusyMsg = sr.ReadLine() ?? BusyMsg;
 
           string tmp = sr.ReadLine();
-          if (tmp.Length == 0)
+          if ((tmp == null) || (tmp.Length == 0))
             WarnFileSize = int.MaxValue;
           else
           {
             try { WarnFileSize = int.Parse(tmp); }
             catch (FormatException) { WarnFileSize = int.MaxValue; }
+            catch (OverflowException) { WarnFileSize = int.MaxValue; }
           }
           sr.ReadLine();
           sr.ReadLine();
@@ -43,6 +44,7 @@ namespace Viewer
           {
             try { ReconnInterval = int.Parse(tmp); }
             catch (FormatException) { ReconnInterval = 5; }
+            catch (OverflowException) { ReconnInterval = 5; }
           }
         }
         fs.Close();

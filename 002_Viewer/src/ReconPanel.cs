@@ -38,6 +38,8 @@ namespace Viewer
     {
       if (disposing && (components != null))
         components.Dispose();
+      if (disposing)
+        anim.Dispose();
       base.Dispose(disposing);
     }
 
@@ -48,9 +50,11 @@ namespace Viewer
 
     protected override void OnPaint(PaintEventArgs pe)
     {
-      SolidBrush fg_br = new SolidBrush(ForeColor);
-      RectangleF rect = new RectangleF(4, 14, Width - 8, 90);
-      pe.Graphics.DrawString(Text, Font, fg_br, rect);
+      using (SolidBrush fg_br = new SolidBrush(ForeColor))
+      {
+        RectangleF rect = new RectangleF(4, 14, Width - 8, 90);
+        pe.Graphics.DrawString(Text, Font, fg_br, rect);
+      }
       RenderAnim(pe.Graphics);
     }
 
@@ -62,6 +66,8 @@ namespace Viewer
       g.FillRectangle(bg_br, left, top, Width - left, 20);
       string tx = ">>>>".Substring(0, frame);
       g.DrawString(tx, Font, fg_br, left, top);
+      bg_br.Dispose();
+      fg_br.Dispose();
     }
   }
 }

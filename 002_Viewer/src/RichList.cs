@@ -320,11 +320,13 @@ namespace Viewer {
 				int n = (e.Y-ypos) / font_height + scroll_offset;
 				// Taps from curr_sel to curr_sel + detail_lines hit the selected row or its detail
 				// area and leave the selection alone. Rows below it are shifted back by
-				// detail_lines, and a tap past the last visible row clears the selection.
+				// detail_lines (no row is shifted while nothing is selected), and a tap past the
+				// last visible row clears the selection.
 				if (n < curr_sel) {
 					Selection = n;
-				} else if (n > curr_sel + detail_lines) {
-					n -= detail_lines;
+				} else if (curr_sel < 0 || n > curr_sel + detail_lines) {
+					if (curr_sel >= 0)
+						n -= detail_lines;
 					if (n <= last_vis_item && list.Count > 0) {
 						Selection = n;
 					} else {
@@ -338,6 +340,8 @@ namespace Viewer {
 			if (CustomContextMenu != null) {
 				// A press held for 500 ms with capture still on opens the context menu instead of
 				// selecting.
+				if (hold_timer != null)
+					hold_timer.Dispose();
 				hold_timer = new System.Windows.Forms.Timer();
 				hold_timer.Tick += new System.EventHandler(this.hold_timer_Tick);
 				hold_timer.Interval = 500;
@@ -484,9 +488,10 @@ namespace Viewer {
 				rc.Height += detail_lines * font_height;
 			}
 			// Clipping keeps the item's markup out of neighbouring rows and the scroll bar.
-			g.Clip = new Region(rc);
+			g.SetClip(rc);
 			SolidBrush sb = new SolidBrush(is_current ? Color.Blue : BackColor);
-			g.FillRectangle(sb, rc);			
+			g.FillRectangle(sb, rc);
+			sb.Dispose();			
 			Color fg = is_current ? Color.White : Color.Black;
 			HtmlAttribute chk = li.Attributes["chk"];
 			if (chk != null) {
@@ -500,8 +505,8 @@ namespace Viewer {
 				} else {
 					g.DrawImage(icon, pt.X, pt.Y);
 				}
-				// Text starts after the icon width, whichever icon was drawn.
-				pt.X += check_icon.Width;
+				// Text starts after the width the icon was drawn at.
+				pt.X += font_height < icon.Height ? check_box.Width : icon.Width;
 			}
 			li.Render(g, pt, fg, ItemFont(li));
 			g.ResetClip();
@@ -518,11 +523,11 @@ namespace Viewer {
 		protected override void OnPaint(PaintEventArgs pe) {
 			int ypos = 0;
 			if (head != null) {
-				SolidBrush gray = new SolidBrush(Color.LightGray);
+				Brush gray = Brushes.LightGray;
 				pe.Graphics.FillRectangle(gray, 0, 0, Width, font_height);
 				Point pt = new Point(2, 0);
 				head.Render(pe.Graphics, pt, Color.DarkBlue, unread);
-				Pen dkblue = new Pen(Color.DarkBlue);
+				Pen dkblue = Pens.DarkBlue;
 				pe.Graphics.DrawLine(dkblue, 0, font_height, 
 					Width, font_height);
 				ypos = HeadingHeight;
@@ -557,6 +562,7 @@ namespace Viewer {
 							  Width - scroll_bar_width,
 							  avail_height - total_height);
 			}
+			backg.Dispose();
 			if (list.Count > 0) {
 				int ar = avail_height - ypos;
 				int range = (list.Count + detail_lines) * font_height;
@@ -569,19 +575,19 @@ namespace Viewer {
 				if (sb_y + sb_height > ar) {
 					sb_height = ar - sb_y;
 				}
-				pe.Graphics.FillRectangle(new SolidBrush(Color.DarkBlue), 
+				pe.Graphics.FillRectangle(Brushes.DarkBlue, 
 							  Width - scroll_bar_width, 
 							  ypos + sb_y,
 							  scroll_bar_width, sb_height);
-				pe.Graphics.DrawRectangle(new Pen(Color.Black), 
+				pe.Graphics.DrawRectangle(Pens.Black, 
 							  Width - scroll_bar_width, ypos, 
 							  scroll_bar_width - 1, ar - 1);
 			}
 			if (tail != null) {
 				total_height = Height - font_height - 1;
-				pe.Graphics.DrawLine(new Pen(Color.DarkBlue),
+				pe.Graphics.DrawLine(Pens.DarkBlue,
 					0, total_height, Width, total_height);
-				SolidBrush backg2 = new SolidBrush(Color.LightBlue);
+				Brush backg2 = Brushes.LightBlue;
 				pe.Graphics.FillRectangle(backg2, 0, total_height+1,
 							  Width, font_height);
 				Point pt = new Point(2, total_height + 1);

@@ -196,6 +196,8 @@ namespace Viewer {
 		{
 			if (flasher != null) {
 				flasher.Enabled = false;
+				flasher.Dispose();
+				backg_br.Dispose();
 				flasher = null;
 			}
 			// Repaints to drop the focus border and any caret left on screen.
@@ -251,7 +253,8 @@ namespace Viewer {
 
 		protected override void OnPaintBackground(PaintEventArgs e)	{
 			Rectangle rc = ClientRectangle;
-			e.Graphics.FillRectangle(new SolidBrush(BackColor), rc);
+			using (SolidBrush br = new SolidBrush(BackColor))
+				e.Graphics.FillRectangle(br, rc);
 		}
 
 		private void RedrawMode() {
@@ -265,6 +268,7 @@ namespace Viewer {
 				Rectangle rect = new Rectangle(0, 0, Width-1, Height-1);
 				black_pen = new Pen(Color.Black);
 				pe.Graphics.DrawRectangle(black_pen, rect);
+				black_pen.Dispose();
 			}
 			Font f = prev.ToFont();
 			SolidBrush sb = new SolidBrush(Color.FromArgb(255, Color.FromArgb(prev.color_argb)));
@@ -280,6 +284,8 @@ namespace Viewer {
 				CharInfo ci = char_info[i] as CharInfo;
 				// Font and brush are rebuilt only when the style changes between characters.
 				if (!ci.Equals(prev)) {
+					f.Dispose();
+					sb.Dispose();
 					f = ci.ToFont();
 					sb = new SolidBrush(Color.FromArgb(255, Color.FromArgb(ci.color_argb)));
 					prev = ci;
@@ -290,6 +296,8 @@ namespace Viewer {
 				// breaking agree.
 				li.x += ci.width;
 			}
+			f.Dispose();
+			sb.Dispose();
 		}
 
 		private void CalcCaretPos() {
@@ -319,7 +327,10 @@ namespace Viewer {
 				} else if (text_box.SelectionStart < Length) {
 					CharInfo ci = char_info[text_box.SelectionStart] as CharInfo;
 					if (!ci.Equals(next_info)) {
-						OnNextInfoChanged(ci);
+						// A copy, so the style setters do not restyle the character itself.
+						OnNextInfoChanged(new CharInfo(ci.Bold, ci.Italic,
+									       ci.Underline, ci.size,
+									       ci.color_argb));
 					}
 				}
 				prev_pos = text_box.SelectionStart;
@@ -367,18 +378,32 @@ namespace Viewer {
 								   next_info.Underline,
 								   next_info.size,
 								   next_info.color_argb);
+					Font cf = ci.ToFont();
 					SizeF sz = g.MeasureString(text_box.Text[n].ToString(), 
-								   ci.ToFont());
+								   cf);
+					cf.Dispose();
 					ci.width = (int)sz.Width;
 					char_info.Insert(n, ci);
 					n++;
 				}
+				g.Dispose();
 			} else if (dc < 0) {
 				// removed
 				chars.Remove(text_box.SelectionStart, -dc);				
 				char_info.RemoveRange(text_box.SelectionStart, -dc);
+			} else if (chars.ToString() != text_box.Text) {
+				// A selection replaced by as many characters: from the first changed character to
+				// the caret the text is mirrored again as typed.
+				int n = 0;
+				while (chars[n] == text_box.Text[n]) {
+					n++;
+				}
+				chars.Remove(n, text_box.SelectionStart - n);
+				char_info.RemoveRange(n, text_box.SelectionStart - n);
+				text_box_TextChanged(sender, e);
+				return;
 			} else {
-				// Equal lengths leave the buffers untouched and count no edit.
+				// Equal text leaves the buffers untouched and counts no edit.
 				return;
 			}
 			changes++;
@@ -534,7 +559,11 @@ namespace Viewer {
 					OpenAttr(sb, ci_i, def_info);
 					ci_ctx = ci_i;
 				}
-				sb.Append(chars[i]);
+				// Typed markup characters are sent as text.
+				if (chars[i] == '<') sb.Append("&lt;");
+				else if (chars[i] == '>') sb.Append("&gt;");
+				else if (chars[i] == '&') sb.Append("&amp;");
+				else sb.Append(chars[i]);
 			}
 			if (!ci_ctx.Equals(def_info)) {
 				CloseAttr(sb, ci_ctx, def_info);
@@ -621,14 +650,17 @@ namespace Viewer {
 				return chars.ToString();
 			}
 			set {
-				// Buffers are emptied first, so the TextChanged raised by setting text_box.Text
+				// Buffers are emptied first, so the TextChanged raised when text_box takes the value
 				// sees the whole value as an insertion.
 				chars.Length = 0;
 				chars.Capacity = value.Length;
 				char_info.Clear();
 				char_info.Capacity = value.Length;
-				next_info = def_info;
-				text_box.Text = value;
+				next_info = new CharInfo(false, false, false, 0, 0);
+				// text_box is emptied and the value typed in, so the caret ends after it as the
+				// mirroring in text_box_TextChanged expects.
+				text_box.Text = "";
+				text_box.SelectedText = value;
 			}
 		}
 		

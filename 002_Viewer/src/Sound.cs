@@ -29,6 +29,8 @@ namespace Viewer
         private byte[] wav_buff;
         // The name of the sound
         private string name;
+        // Keeps the buffer of the sound playing now in place until the next sound replaces it
+        private static GCHandle playing;
 
         public Sound(string filename)
         {
@@ -103,8 +105,15 @@ namespace Viewer
         {
             // SND_MEMORY makes PlaySound treat wav_buff as a complete wav file image rather than a
             // name. SND_ASYNC returns before playback ends, so the buffer must not change while it
-            // plays.
-            PlaySound(wav_buff, IntPtr.Zero, SND_ASYNC | SND_MEMORY);
+            // plays, and it is pinned so that the garbage collector does not move it either.
+            lock (typeof(Sound))
+            {
+                GCHandle was = playing;
+                playing = GCHandle.Alloc(wav_buff, GCHandleType.Pinned);
+                PlaySound(wav_buff, IntPtr.Zero, SND_ASYNC | SND_MEMORY);
+                if (was.IsAllocated)
+                    was.Free();
+            }
         }
     }
 }

@@ -326,7 +326,8 @@ namespace Viewer
 				int cend = p.IndexOf ("</canvas>", pos);
 
 				// Openers and closers are counted for sect and canvas alike, so a nested canvas
-				// balances a sect. A closer is only used once no opener remains ahead of it.
+				// balances a sect. The nearest opener of either kind is compared with the nearest
+				// closer of either kind.
 				if (nest >= 0 || cstart >= 0) {
 					if (nest < 0)
 						nest = Int32.MaxValue;
@@ -334,7 +335,8 @@ namespace Viewer
 						cstart = Int32.MaxValue;
 					if (cstart < nest)
 						nest = cstart;
-				} else if (end >= 0 || cend >= 0) {
+				}
+				if (end >= 0 || cend >= 0) {
 					if (end < 0)
 						end = Int32.MaxValue;
 					if (cend < 0)
@@ -485,6 +487,7 @@ namespace Viewer
 				if (next == '>') {
 					// st - can't have attrs
 					HtmlNode nn = new HtmlNode ();
+					nn.Attributes = new HtmlAttributeList ();
 					nn.parse_idx = pidx;
 					// Covers "<tag" only, so a patch keeps the following '>'.
 					nn.parse_length = p.Length + 1;
@@ -636,8 +639,8 @@ namespace Viewer
 				text = text.Replace ('\r', ' ');
 				text = Deentitize (text);
 
-				SolidBrush b = new SolidBrush (text_color);
-				g.DrawString (text, font, b, origin.X, origin.Y);
+				using (SolidBrush b = new SolidBrush (text_color))
+					g.DrawString (text, font, b, origin.X, origin.Y);
 			}
 		}
 
@@ -976,6 +979,8 @@ namespace Viewer
 		public override void Resize (int w, int h, Graphics g, Font f)
 		{
 			// Always replaces the bitmap and drops the current drawing until Rebuild runs again.
+			if (curr_img != null)
+				curr_img.Dispose ();
 			curr_img = new Bitmap (w, h);
 			using (Graphics g2 = Graphics.FromImage (curr_img)) {
 				g2.Clear (BackColor);

@@ -714,12 +714,15 @@ namespace Viewer
                 string tmp = ReadLine(s);
                 int count = Int32.Parse(tmp);
                 msgbuf.Length = 0;
+                // the decoder keeps a character split between two reads
+                Decoder dec = Encoding.UTF8.GetDecoder();
+                char[] chars = new char[Encoding.UTF8.GetMaxCharCount(str_buf.Length)];
                 while (count > 0)
                 {
                   int read;
                   if ((read = s.Read(str_buf, 0, (count > 1024) ? 1024 : count)) > 0)
                   {
-                    msgbuf.Append(Encoding.UTF8.GetString(str_buf, 0, read));
+                    msgbuf.Append(chars, 0, dec.GetChars(str_buf, 0, read, chars, 0));
                   }
                   else
                     break;
@@ -772,7 +775,8 @@ namespace Viewer
         {
           lost = true;
         }
-        if (!lost)
+        // a sign-out meanwhile has set connection to null and ends the loop
+        if (!lost || connection == null)
           continue;
 
         // start a reconnect strategy
@@ -998,29 +1002,30 @@ namespace Viewer
 
     private string ReadLine(NetworkStream s)
     {
-      StringBuilder buf = new StringBuilder();
+      // bytes are decoded together, so a character of several UTF-8 bytes survives
+      MemoryStream buf = new MemoryStream();
       byte lf = Encoding.UTF8.GetBytes("\n")[0];
       byte[] ch = new byte[1];
       while (s.Read(ch, 0, 1) > 0)
       {
         if (ch[0] == lf)
           break;
-        buf.Append(Encoding.UTF8.GetString(ch, 0, 1));
+        buf.WriteByte(ch[0]);
       }
-      return buf.ToString();
+      return Encoding.UTF8.GetString(buf.ToArray());
     }
 
     private string ReadString(NetworkStream s)
     {
-      StringBuilder buf = new StringBuilder();
+      MemoryStream buf = new MemoryStream();
       byte[] ch = new byte[1];
       while (s.Read(ch, 0, 1) > 0)
       {
         if (ch[0] == 0)
           break;
-        buf.Append(Encoding.UTF8.GetString(ch, 0, 1));
+        buf.WriteByte(ch[0]);
       }
-      return buf.ToString();
+      return Encoding.UTF8.GetString(buf.ToArray());
     }
 
     private void WriteLine(NetworkStream strm, string msg)

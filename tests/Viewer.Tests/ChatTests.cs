@@ -63,7 +63,7 @@ namespace Viewer.Tests
 			"met:sectreq:s3\tpat:s3,,r,THREE  \n" +
 			"met:sectreq:s4\tpat:s4,,r,FOUR  \n" +
 			"met:sectreq:p2\tpat:p2,,r,<title>P2</title>PAGE TWO<resp t=none/>  \n" +
-			"met:ping\tmsg:,PONG  \n" +
+			"met:ping\tmsg:,PONG \u00e9t\u00e9  \n" +
 			"met:back\tmsg:,WENT BACK  \n" +
 			"msg:,app\tpat:,,a,APPENDED  \n" +
 			"msg:,pre\tpat:,,p,PREPENDED  \n" +
@@ -96,7 +96,7 @@ namespace Viewer.Tests
 				Assert.Equal(2, app.Shown.Split(new string[] { "THREE" }, StringSplitOptions.None).Length - 1);
 				Idle(app);
 				app.Call("nav_prv", "act:ping");
-				See(app, "PONG");
+				See(app, "PONG \u00e9t\u00e9");
 
 				app.Call("nav_prv", "new:p2");
 				See(app, "PAGE TWO");
@@ -288,7 +288,7 @@ namespace Viewer.Tests
 		}
 
 		const string ListRules =
-			"met:sectreq:#home\tpat:W,,r,<sect id=M><li do=delete>Delete</li><li do=set:read>Mark</li><li do=new:>Open</li><li send=del:>Send del</li></sect><sect id=L menu=M onsel=sub><head>HEAD line</head><tail>TAIL line</tail><li id=a1>Alpha</li><li id=a2 onsel=newpage>Beta</li><li id=a3 onsel=check chk=f>Gamma</li><li id=a4 onsel=send:hey>Delta</li></sect>  \n" +
+			"met:sectreq:#home\tpat:W,,r,<sect id=M><li do=delete>Delete</li><li do=set:read>Mark</li><li do=new:>Open</li><li send=del:>Send del</li></sect><sect id=L menu=M onsel=sub detail=1><head>HEAD line</head><tail>TAIL line</tail><li id=a1>Alpha</li><li id=a2 onsel=newpage>Beta</li><li id=a3 onsel=check chk=f>Gamma</li><li id=a4 onsel=send:hey>Delta</li></sect>  \n" +
 			"met:sectreq:#home\tpat:#home,,r,<title>List</title>My list<resp t=richlist def=L/>  \n" +
 			"met:sectreq:a1\tpat:a1,,r,<li id=s1>Sub one</li><li id=s2>Sub two</li>  \n" +
 			"met:sectreq:a2\tpat:a2,,r,Beta page<resp t=none/>  \n" +
@@ -345,6 +345,12 @@ namespace Viewer.Tests
 				app.Wait(() => l.CustomContextMenu != null && Rows(l).Count == 4, "list with its menu");
 				Menu.MenuItemCollection menu = l.CustomContextMenu.MenuItems;
 				Assert.Equal("Delete", menu[0].Text);
+				// a tap on the second row with nothing selected, while rows have a detail line
+				int row = (int)Ui.Get(l, "font_height");
+				l.Selection = -1;
+				Ui.Call(l, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 5, (int)Ui.Get(l, "HeadingHeight") + row * 3 / 2, 0));
+				l.Capture = false;
+				Assert.Equal(1, l.Selection);
 
 				l.Selection = 0;
 				menu[1].PerformClick();

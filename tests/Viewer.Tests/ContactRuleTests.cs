@@ -24,14 +24,22 @@ namespace Viewer.Tests
 			Assert.Equal(new[] { "early", "late" }, fired);
 		}
 
-		static string Typed(params object[] runs)
+		static string Edited(Action<RichTextBox, TextBox> edit)
 		{
 			using (Form f = new Form())
 			{
 				RichTextBox rtb = new RichTextBox();
 				f.Controls.Add(rtb);
 				rtb.Initialize();
-				TextBox tb = Ui.Get(rtb, "text_box") as TextBox;
+				edit(rtb, Ui.Get(rtb, "text_box") as TextBox);
+				return rtb.Html;
+			}
+		}
+
+		static string Typed(params object[] runs)
+		{
+			return Edited((rtb, tb) =>
+			{
 				for (int i = 0; i < runs.Length; i += 4)
 				{
 					rtb.Bold = (bool)runs[i];
@@ -39,8 +47,7 @@ namespace Viewer.Tests
 					rtb.FontColor = (Color)runs[i + 2];
 					tb.SelectedText = (string)runs[i + 3];
 				}
-				return rtb.Html;
-			}
+			});
 		}
 
 		[Fact]
@@ -52,6 +59,28 @@ namespace Viewer.Tests
 			Assert.Equal("<font size=-1 >a</font>", Typed(false, RichFontSize.Small, none, "a"));
 			Assert.Equal("<font color=#FF0000><b>a</b></font><font color=#FF0000>b</font>",
 				Typed(true, RichFontSize.Normal, Color.Red, "a", false, RichFontSize.Normal, Color.Red, "b"));
+			Assert.Equal("1&lt;2 &amp;&gt;", Typed(false, RichFontSize.Normal, none, "1<2 &>"));
+			// text set as a whole, then a style for what is typed next
+			Assert.Equal("ab<b>c</b>", Edited((rtb, tb) => { rtb.Text = "ab"; rtb.Bold = true; tb.SelectedText = "c"; }));
+			// a selected character replaced by one typed
+			Assert.Equal("xb", Edited((rtb, tb) => { tb.SelectedText = "ab"; tb.Select(0, 1); tb.SelectedText = "x"; }));
+			// the caret moved onto a bold character takes its style; changing it leaves that character bold
+			Assert.Equal("<b>a</b>b", Edited((rtb, tb) =>
+			{
+				rtb.Bold = true;
+				tb.SelectedText = "a";
+				rtb.Bold = false;
+				tb.SelectedText = "b";
+				Ui.Call(rtb, "text_box_GotFocus", null, null);
+				foreach (int caret in new[] { 2, 1, 0 })
+				{
+					tb.SelectionStart = caret;
+					Ui.Call(rtb, "flasher_Tick", null, null);
+				}
+				Ui.Call(rtb, "text_box_LostFocus", null, null);
+				Assert.True(rtb.Bold);
+				rtb.Bold = false;
+			}));
 		}
 
 		[Theory]

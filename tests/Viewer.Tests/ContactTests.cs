@@ -74,6 +74,10 @@ namespace Viewer.Tests
 					}
 					File.Copy(Path.Combine(App.Folder, "sound", "default.wav"), Path.Combine(App.Data, "files", "ding.wav"));
 					app.SignIn(MainMode.Menu);
+					// a member who is not a contact sends a command: it is not run
+					MainForm bob = App.Second("bob,bob\n");
+					Ui.Call(Ui.Get(bob, "net"), "SendMessageRaw", "alice", "cmd:t=signup id=bob pass=bob");
+					bob.Close();
 					App.Open(app.Form, 0);
 					app.Wait(() => app.Shown.Contains("Id:"), "add page");
 					(app.Get("textBox") as TextBox).Text = "news";
@@ -82,6 +86,7 @@ namespace Viewer.Tests
 						&& Array.IndexOf(Contacts(), "news,news,on.png,off.png,ding.wav,1,0,0,0") >= 0, "icons, sound and dir.txt");
 					app.Wait(() => (app.Get("mainView") as ListView).Items.Count == 2, "contact listed");
 					Assert.Equal("news", Item(app, 1));
+					Assert.StartsWith("alice,alice\n", File.ReadAllText(Path.Combine(App.Folder, "dir.txt")));
 				}
 				finally
 				{
@@ -122,6 +127,8 @@ namespace Viewer.Tests
 				Assert.Contains("a,Alpha,@1,@2,default.wav,2,0,0,0", Contacts());
 
 				string said = null;
+				Select(app, -1);
+				app.Call("removeMenu_Click", null, null);
 				Select(app, 0);
 				Ui.OnMessageBox(DialogResult.OK, text => said = text);
 				app.Call("removeMenu_Click", null, null);

@@ -258,16 +258,21 @@ namespace Viewer.Tests
 			{
 				Start(app, "Real chat");
 				byte[] jpg = Picture(Color.Blue, ImageFormat.Jpeg);
-				Directory.CreateDirectory(MyDocs);
-				string pic = Path.Combine(MyDocs, "pagetests17.jpg");
+				// an unreadable picture is scanned first, from the folder above the one chosen
+				string sub = Path.Combine(MyDocs, "pagetests");
+				Directory.CreateDirectory(sub);
+				string pic = Path.Combine(sub, "pagetests17.jpg");
+				string bad = Path.Combine(MyDocs, "pagetests16.jpg");
 				File.WriteAllBytes(pic, jpg);
+				File.WriteAllText(bad, "not a picture");
 				try
 				{
 					Ui.OnDialog<SelectImgForm>(f =>
 					{
 						ListView lv = Ui.Get(f, "listView") as ListView;
 						ListViewItem item = null;
-						Ui.Wait(() => (item = lv.FindItemWithText("pagetests17")) != null, "picture listed");
+						Ui.Wait(() => (item = lv.FindItemWithText("pagetests17")) != null && item.ImageIndex > 0, "picture's thumbnail");
+						Assert.True(((Bitmap)lv.LargeImageList.Images[item.ImageIndex]).GetPixel(24, 24).B > 200);
 						item.Selected = true;
 						Ui.Call(f, "okMenu_Click", null, null);
 					});
@@ -276,7 +281,7 @@ namespace Viewer.Tests
 					Assert.Contains("&lt;Image: pagetests17.jpg&gt;", app.Shown);
 					app.Wait(() => app.Shown.Contains("picture received"), "service got the img tag");
 				}
-				finally { File.Delete(pic); }
+				finally { File.Delete(bad); Directory.Delete(sub, true); }
 			}
 		}
 

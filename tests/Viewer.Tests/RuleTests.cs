@@ -33,6 +33,9 @@ namespace Viewer.Tests
 			Section r = Parse("<sect id=x><li>D</li></sect>", cache);
 			Assert.NotSame(s, r);
 			Assert.Same(r, cache["x"]);
+			// a canvas ends at its own closer, though a sect follows it
+			Parse("<sect id=pg><canvas id=cv>r 0,0,1,1;</canvas><sect id=s2>x</sect></sect>", cache);
+			Assert.Equal("r 0,0,1,1;", (cache["cv"] as Section).InnerHtml);
 		}
 
 		[Fact]

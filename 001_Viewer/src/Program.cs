@@ -3188,10 +3188,15 @@ public class MainForm : System.Windows.Forms.Form
 		{
 			using(MemoryStream ms=new MemoryStream(item.bytes))
 			{
-				Bitmap fun=new Bitmap(ms);
-				Invoke(new EventHandler(delegate(object sender,EventArgs e){adBox.Image=fun;}));
+				Invoke(new EventHandler(this.FunCompleteEvent),
+					new object[]{new Bitmap(ms),EventArgs.Empty});
 			}
 		}
+	}
+
+	private void FunCompleteEvent(object sender, EventArgs e)
+	{
+		adBox.Image=sender as Bitmap;
 	}
 
 	string last_img_file=null;

@@ -1,4 +1,4 @@
-// Stands in for the vendor's server that Network (002_Viewer/src/network.cs) talks to: the GetServer
+// Stands in for the vendor's server that Network (network.cs) talks to: the GetServer
 // SOAP web service and the TCP chat server (accounts, relaying, presence, stored alerts, files).
 // Services are played by rule files services/<id>.txt, lines "trigger<TAB>reply", {rest} in a reply
 // being the message after the trigger.

@@ -98,7 +98,7 @@ namespace Viewer
 			{
 				using (FileStream fs = File.Create(dir_filename))
 				{
-					using (StreamWriter sw = new StreamWriter((Stream)fs))
+					using (StreamWriter sw = new StreamWriter(fs))
 					{
 						// Fields are neither quoted nor escaped, so no value may contain a comma
 						// or line break, or Load will split it wrongly.
@@ -220,12 +220,12 @@ namespace Viewer
 		public bool is_user = false;
 		public Hashtable cache = new Hashtable();
 
-		public LANDELOR(string i, string d, int idx)
+		public LANDELOR(string id, string disp, int idx)
 		{
 			// Ids are lower-cased and the Hashtable is case-sensitive, so lookups must pass
 			// lower-case ids.
-			this.id = i.ToLower();
-			this.disp = d;
+			this.id = id.ToLower();
+			this.disp = disp;
 			this.icon_idx = idx;
 			this.icon_idx_offline = 2;
 			// -1 lets Add assign the next free position.
@@ -236,10 +236,10 @@ namespace Viewer
 			this.icon_name_offline = '@' + icon_idx_offline.ToString();
 		}
 
-		public LANDELOR(string i, string d)
+		public LANDELOR(string id, string disp)
 		{
-			this.id = i.ToLower();
-			this.disp = d;
+			this.id = id.ToLower();
+			this.disp = disp;
 			this.icon_idx = 1;
 			this.icon_idx_offline = 2;
 			this.icon_name_offline = "@2";
@@ -405,7 +405,7 @@ namespace Viewer
 			// The first line is the sender id and the rest is the message; AlertDB.Load reads this
 			// format back. From must be set.
 			FileStream fs = File.Create(this.FileName);
-			using (StreamWriter sw = new StreamWriter((Stream)fs))
+			using (StreamWriter sw = new StreamWriter(fs))
 			{
 				sw.Write(this.From.id);
 				sw.WriteLine();
@@ -476,7 +476,7 @@ namespace Viewer
 					foreach (string f in alerts)
 					{
 						FileStream fs = File.OpenRead(f);
-						using (StreamReader sr = new StreamReader((Stream)fs))
+						using (StreamReader sr = new StreamReader(fs))
 						{
 							string s = sr.ReadLine();
 							if (null == s || s.Length == 0)

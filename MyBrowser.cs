@@ -28,8 +28,8 @@ namespace Viewer {
         const int MOD_KEYUP = 0x1000;
 
         // Event handlers
-        PageChangedHandler c;
-        LinkNavigatedHandler j;
+        PageChangedHandler page_changed;
+        LinkNavigatedHandler link_nav;
 
         /// <summary>
         /// Back history. The current page is never on it, and its depth is CurrStep.
@@ -76,18 +76,18 @@ namespace Viewer {
         // *************************************************************
         public event PageChangedHandler PageChanged {
             add {
-                this.c += value;
+                this.page_changed += value;
             }
             remove {
-                this.c -= value;
+                this.page_changed -= value;
             }
         }
         public event LinkNavigatedHandler LinkNavEvent {
             add {
-                this.j += value;
+                this.link_nav += value;
             }
             remove {
-                this.j -= value;
+                this.link_nav -= value;
             }
         }
         
@@ -119,7 +119,7 @@ namespace Viewer {
                 }
 
                 // Use an Enter key release to finish text input
-                if (m.Msg == WM_KEYUP && wParam == (char)13) {
+                if (m.Msg == WM_KEYUP && wParam == (char)Keys.Return) {
                     this.OnKeyPress(new KeyPressEventArgs('\n'));
                     return true;
                 }
@@ -165,7 +165,7 @@ namespace Viewer {
                         // Backspace is posted to the remembered field only on release, but both
                         // press and release are consumed.
                         if (((int)m.LParam & MOD_KEYUP) != 0) {
-                            OpenNETCF.Win32.Win32Window.PostMessage (last_text_handle, WM_CHAR, (IntPtr)(int)Keys.Back, (IntPtr)0);
+                            OpenNETCF.Win32.Win32Window.PostMessage (last_text_handle, WM_CHAR, (IntPtr)(int)Keys.Back, IntPtr.Zero);
                         }
                         // Same deal here, don't allow default key control
                         return true;
@@ -201,8 +201,8 @@ namespace Viewer {
                             // set, OnNavigating only reports the highlighted link through
                             // LinkNavEvent and does not navigate.
                             test_key = true;
-                            OpenNETCF.Win32.Win32Window.PostMessage (win_handle, WM_KEYDOWN, (IntPtr)(int)Keys.Return, (IntPtr)0);
-                            OpenNETCF.Win32.Win32Window.PostMessage (win_handle, WM_KEYUP, (IntPtr)(int)Keys.Return, (IntPtr)0);
+                            OpenNETCF.Win32.Win32Window.PostMessage (win_handle, WM_KEYDOWN, (IntPtr)(int)Keys.Return, IntPtr.Zero);
+                            OpenNETCF.Win32.Win32Window.PostMessage (win_handle, WM_KEYUP, (IntPtr)(int)Keys.Return, IntPtr.Zero);
                         }
                     }
                 
@@ -211,7 +211,7 @@ namespace Viewer {
                     // key gives a space. For example, Keys.D7 gives '7'.
                     char c;
                     if (wParam >= (int)Keys.D0 && wParam <= (int)Keys.D9) {
-                        c = (char)((int)'0' + (wParam - (int)Keys.D0));
+                        c = (char)('0' + (wParam - (int)Keys.D0));
                     }
                     else if (wParam == (int)Keys.F8) {
                         c = '*'; // '*' key on the phone keypad
@@ -253,8 +253,8 @@ namespace Viewer {
                 if (this.curr_link_url != e.Url) {
                     this.curr_link_url = e.Url;
                     // just update data, hopefully prevents erratic behavior
-                    if (j != null) {
-                            j(this.curr_link_url);
+                    if (link_nav != null) {
+                            link_nav(this.curr_link_url);
                     }
                 }
                 test_key = false;
@@ -323,8 +323,8 @@ namespace Viewer {
 
                 curr_page = value;
                 Flush(); // push to the browser
-                if (c != null) {
-                    c();
+                if (page_changed != null) {
+                    page_changed();
                 }
             }
         }
@@ -454,8 +454,7 @@ namespace Viewer {
                 }
             }
             else if (r.type == "textselect") {
-                int s = select_list.CurrSel;
-                if (s < 0)
+                if (select_list.CurrSel < 0)
                     throw new FormatException ("You must select an item from the list");
             }
         }
@@ -477,8 +476,8 @@ namespace Viewer {
                 back_pages.Push (curr_page);
 
             curr_page = p;
-            if (c != null) {
-                c();
+            if (page_changed != null) {
+                page_changed();
             }
             return p;
         }
@@ -509,8 +508,8 @@ namespace Viewer {
             // to the browser, the same way a Navigate() command would
             curr_page = back_pages.Pop() as Page;
             Flush();
-            if (c != null) {
-                c();
+            if (page_changed != null) {
+                page_changed();
             }
             return true;
         }

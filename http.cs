@@ -691,7 +691,7 @@ namespace Viewer
 					if (n.ID != null && n.ID == id)
 						return true;
 
-					if (n is Section && (n as Section).ContainsSect (id))
+					if (n is Section && n.ContainsSect (id))
 						return true;
 				}
 			}

@@ -577,8 +577,8 @@ namespace Viewer
         throw new FormatException("Unable to obtain public key!");
       }
 
-      RSACryptoServiceProvider cx = new RSACryptoServiceProvider();
-      cx.FromXmlString(key.XmlDef);
+      RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
+      rsa.FromXmlString(key.XmlDef);
       byte[] data = Encoding.Unicode.GetBytes(msg);
       int blocks = data.Length / 58;
       if ((data.Length % 58) > 0)
@@ -595,7 +595,7 @@ namespace Viewer
         Array.Copy(data, pos, tmp1, 0, len);
         pos += 58;
 
-        byte[] enc_tmp = cx.EncryptValue(tmp1);
+        byte[] enc_tmp = rsa.EncryptValue(tmp1);
         enc_tmp.CopyTo(enc, dest);
         dest += enc_tmp.Length;
       }
@@ -711,8 +711,7 @@ namespace Viewer
               else if (msg == 8)  // long mesg
               {
                 string from = ReadLine(s);
-                string tmp = ReadLine(s);
-                int count = Int32.Parse(tmp);
+                int count = Int32.Parse(ReadLine(s));
                 msgbuf.Length = 0;
                 // the decoder keeps a character split between two reads
                 Decoder dec = Encoding.UTF8.GetDecoder();
@@ -894,8 +893,7 @@ namespace Viewer
         WriteLine(s, _user);
         WriteLine(s, _passw);
         WriteLine(s, obj_id);
-        long ft = mod_date.ToFileTime();
-        WriteLine(s, ft.ToString());
+        WriteLine(s, mod_date.ToFileTime().ToString());
 
         int msg = s.ReadByte();
         if (msg < 0)

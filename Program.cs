@@ -119,7 +119,7 @@ public class MainForm : System.Windows.Forms.Form
 		InitializeComponent();
 
 		float ad_ratio=(float)adBox.Width/(float)adBox.Height;
-		Device.CheckScale(this,176,180);
+		Device.CheckScale(this,Device.DEF_SP_WIDTH,Device.DEF_SP_HEIGHT);
 		this.Resize+=new EventHandler(this.MainForm_Resize);
 		adBox.Height=(int)(adBox.Width/ad_ratio);
 
@@ -1319,7 +1319,7 @@ public class MainForm : System.Windows.Forms.Form
 		prev_mode=Mode;
 		Mode=MainMode.Chat;
 		net.StartChat(curr_chat_with.id);
-		LoadNewPage("#home");
+		LoadNewPage(Page.HomeID);
 	}
 
 	private void LoadNewPage(string id)
@@ -1340,7 +1340,7 @@ public class MainForm : System.Windows.Forms.Form
 				CheckForDownloads(page);
 			}
 		}
-		else if(id=="#home")
+		else if(id==Page.HomeID)
 		{
 			page=new Page(null);
 			chatCtl.NewPage(page as Page);
@@ -2016,10 +2016,10 @@ public class MainForm : System.Windows.Forms.Form
 		Section s=curr_chat_with.cache[sect_id] as Section;
 		if(s==null)
 		{
-			if(sect_id=="#home")
+			if(sect_id==Page.HomeID)
 			{
 				s=chatCtl.CurrPage;
-				s.ID="#home";
+				s.ID=Page.HomeID;
 			}
 			else
 			{
@@ -3013,7 +3013,7 @@ public class MainForm : System.Windows.Forms.Form
 		{
 			DoSend();
 		}
-		else if(e.KeyChar=='|' &&
+		else if(e.KeyChar==MyBrowser.DownAscChar &&
 			richList.Visible && !richList.Focused)
 		{
 			richList.Focus();

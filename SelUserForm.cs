@@ -25,7 +25,7 @@ namespace Viewer
 		public SelUserForm(Database db, ImageList icons, string title)
 		{
 			InitializeComponent();
-			Device.CheckScale(this, 176, 180);
+			Device.CheckScale(this, Device.DEF_SP_WIDTH, Device.DEF_SP_HEIGHT);
 			titleTxt.Text = title;
 			listView.LargeImageList = icons;
 			// Only people are listed, in display order.

@@ -38,7 +38,7 @@ namespace Viewer
 		{
 			InitializeComponent();
 			// These numbers match the designed ClientSize of 176x180.
-			Device.CheckScale(this, 176, 180);
+			Device.CheckScale(this, Device.DEF_SP_WIDTH, Device.DEF_SP_HEIGHT);
 			// The scan's Invoke needs the handle, which the device makes at construction.
 			CreateHandle();
 			// Changing the index from -1 raises SelectedIndexChanged, which starts the first scan.

@@ -118,7 +118,7 @@ public class MainForm : System.Windows.Forms.Form
 		//
 		InitializeComponent();
 
-		float ad_ratio=(float)adBox.Width/(float)adBox.Height;
+		float ad_ratio=(float)adBox.Width/adBox.Height;
 		Device.CheckScale(this,Device.DEF_SP_WIDTH,Device.DEF_SP_HEIGHT);
 		this.Resize+=new EventHandler(this.MainForm_Resize);
 		adBox.Height=(int)(adBox.Width/ad_ratio);
@@ -1077,7 +1077,7 @@ public class MainForm : System.Windows.Forms.Form
 	}
 
 	LANDELOR other_landelor;
-	private void SignHappened(string other_id, bool signed_id)
+	private void SignHappened(string other_id, bool signed_in)
 	{
 		other_landelor=my_db[other_id];
 		if(other_landelor==null)
@@ -1085,7 +1085,7 @@ public class MainForm : System.Windows.Forms.Form
 			return;
 		}
 
-		other_landelor.online=signed_id;
+		other_landelor.online=signed_in;
 
 		Invoke(new EventHandler(this.SignHappenedEvent));
 	}
@@ -1485,7 +1485,7 @@ public class MainForm : System.Windows.Forms.Form
 		}
 	}
 
-	private void ResetCacheItems(LANDELOR s, string msg)
+	private void ResetCacheItems(LANDELOR landelor, string msg)
 	{
 		int begin_idx=msg.IndexOf('=')+1;
 		int finish_idx=msg.IndexOf('>');
@@ -1500,12 +1500,12 @@ public class MainForm : System.Windows.Forms.Form
 		{
 			foreach(string i in items)
 			{
-				s.cache.Remove(i);
+				landelor.cache.Remove(i);
 			}
 		}
 	}
 
-	private void CreateAlertFile(LANDELOR s, string msg, bool play_sound)
+	private void CreateAlertFile(LANDELOR landelor, string msg, bool play_sound)
 	{
 		int first_comma=msg.IndexOf(',');
 		if(first_comma<0)
@@ -1514,7 +1514,7 @@ public class MainForm : System.Windows.Forms.Form
 		}
 
 		Alert alert=my_db.Alerts.CreateNew();
-		alert.From=s;
+		alert.From=landelor;
 
 		alert.Msg=msg.Substring(first_comma+1);
 
@@ -1523,13 +1523,13 @@ public class MainForm : System.Windows.Forms.Form
 		my_db.Alerts.Add(alert);
 
 		ListViewItem item=new ListViewItem(alert.Title);
-		item.ImageIndex=s.icon_idx;
+		item.ImageIndex=landelor.icon_idx;
 
-		if(s.incoming_sound!=null)
+		if(landelor.incoming_sound!=null)
 		{
 			if(play_sound)
 			{
-				s.incoming_sound.Play();
+				landelor.incoming_sound.Play();
 			}
 		}
 
@@ -1806,8 +1806,7 @@ public class MainForm : System.Windows.Forms.Form
 					case 'n':
 						if(msg.Length>5)
 						{
-							string page=msg.Substring(5);
-							LoadNewPage(page);
+							LoadNewPage(msg.Substring(5));
 						}
 						else
 						{
@@ -1986,14 +1985,14 @@ public class MainForm : System.Windows.Forms.Form
 			return;
 		}
 
-		LANDELOR s=e.data as LANDELOR;
-		Hashtable cache=s.cache;
+		LANDELOR landelor=e.data as LANDELOR;
+		Hashtable cache=landelor.cache;
 
 		if(e.node is Section)
 		{
 			(e.node as Section).NeedsDownloading=true;
 
-			if(s!=curr_chat_with || chatCtl.CurrPage.OnExpire==null)
+			if(landelor!=curr_chat_with || chatCtl.CurrPage.OnExpire==null)
 			{
 				return;
 			}
@@ -2039,8 +2038,7 @@ public class MainForm : System.Windows.Forms.Form
 
 		if(s is Canvas)
 		{
-			Canvas cav=s as Canvas;
-			cav.Rebuild();
+			(s as Canvas).Rebuild();
 		}
 
 		return s;
@@ -2078,12 +2076,12 @@ public class MainForm : System.Windows.Forms.Form
 				HtmlNode meta=container.SelectSingleNode("//meta");
 				if(meta!=null)
 				{
-					HtmlAttribute atrr=meta.Attributes["expire"];
-					if(atrr!=null)
+					HtmlAttribute attr=meta.Attributes["expire"];
+					if(attr!=null)
 					{
 						try
 						{
-							expire_time=int.Parse(atrr.Value);
+							expire_time=int.Parse(attr.Value);
 							expire_list=container;
 						}
 						catch(FormatException)
@@ -2534,18 +2532,18 @@ public class MainForm : System.Windows.Forms.Form
 	{
 		HtmlDocument doc=new HtmlDocument();
 		doc.LoadHtml("<meta "+msg+">");
-		HtmlNode mn=doc.DocumentNode.SelectSingleNode("//meta");
+		HtmlNode meta_node=doc.DocumentNode.SelectSingleNode("//meta");
 
-		HtmlAttribute tag=mn.Attributes["t"];
+		HtmlAttribute t_attr=meta_node.Attributes["t"];
 
-		if(tag.Value=="add")
+		if(t_attr.Value=="add")
 		{
-			string id=mn.Attributes["id"].Value;
-			string disp=mn.Attributes["disp"].Value;
-			string icons=mn.Attributes["icons"].Value;
+			string id=meta_node.Attributes["id"].Value;
+			string disp=meta_node.Attributes["disp"].Value;
+			string icons=meta_node.Attributes["icons"].Value;
 			string sound=null;
 
-			HtmlAttribute sound_attr=mn.Attributes["sound"];
+			HtmlAttribute sound_attr=meta_node.Attributes["sound"];
 			if(sound_attr!=null)
 			{
 				sound=sound_attr.Value;
@@ -2563,7 +2561,7 @@ public class MainForm : System.Windows.Forms.Form
 				catch(Exception)
 				{}
 
-				HtmlAttribute is_user_attr=mn.Attributes["is"];
+				HtmlAttribute is_user_attr=meta_node.Attributes["is"];
 				if(is_user_attr!=null)
 				{
 					new_one.is_user=(is_user_attr.Value=="user");
@@ -2607,10 +2605,10 @@ public class MainForm : System.Windows.Forms.Form
 				{}
 			}
 		}
-		else if(tag.Value=="signup")
+		else if(t_attr.Value=="signup")
 		{
-			string user_id=mn.Attributes["id"].Value;
-			string pass=mn.Attributes["pass"].Value;
+			string user_id=meta_node.Attributes["id"].Value;
+			string pass=meta_node.Attributes["pass"].Value;
 
 			net.UserId=user_id;
 			net.Password=pass;
@@ -2621,7 +2619,7 @@ public class MainForm : System.Windows.Forms.Form
 
 			Mode=MainMode.Menu;
 		}
-		else if(tag.Value=="exit")
+		else if(t_attr.Value=="exit")
 		{
 			if(net.IsAnnon)
 			{
@@ -2695,8 +2693,7 @@ public class MainForm : System.Windows.Forms.Form
 		}
 		else if(url.StartsWith("new:"))
 		{
-			string page=url.Substring(4);
-			LoadNewPage(page);
+			LoadNewPage(url.Substring(4));
 		}
 		else if(chatCtl.CurrPage.CurrResp!=null &&
 			chatCtl.CurrPage.CurrResp.send_link_clicks &&
@@ -2944,8 +2941,7 @@ public class MainForm : System.Windows.Forms.Form
 
 			SHGetSpecialFolderPath(0,myDocsBuf,myDocumentsFolder,false);
 
-			string myDocs=myDocsBuf.ToString();
-			string dest_path=Path.Combine(myDocs,sif.filename+".jpg");
+			string dest_path=Path.Combine(myDocsBuf.ToString(),sif.filename+".jpg");
 			File.Copy(last_img_file,dest_path,true);
 		}
 		sif.Dispose();
@@ -3059,8 +3055,7 @@ public class MainForm : System.Windows.Forms.Form
 					{
 						if(go.StartsWith("new:"))
 						{
-							string page=go.Substring(4);
-							LoadNewPage(page);
+							LoadNewPage(go.Substring(4));
 						}
 						else if(go.StartsWith("pat:"))
 						{
@@ -3177,8 +3172,7 @@ public class MainForm : System.Windows.Forms.Form
 	{
 		if(item.completed && item.bytes!=null)
 		{
-			Sound s=new Sound(item.obj_id,item.bytes);
-			s.Play();
+			new Sound(item.obj_id,item.bytes).Play();
 		}
 	}
 
@@ -3370,8 +3364,7 @@ public class MainForm : System.Windows.Forms.Form
 
 				if(resp.type=="textselect")
 				{
-					int idx=selectList.CurrSel;
-					msg=selectList.Items[idx].Text;
+					msg=selectList.Items[selectList.CurrSel].Text;
 				}
 				else if(key_options==real_options || resp.type=="richtext")
 				{
@@ -3730,10 +3723,10 @@ public class MainForm : System.Windows.Forms.Form
 
 		internal string msg;
 
-		internal LandelorMessage(string f, string m)
+		internal LandelorMessage(string from, string msg)
 		{
-			from=f;
-			msg=m;
+			this.from=from;
+			this.msg=msg;
 		}
 
 		internal bool IsAlert

@@ -523,12 +523,10 @@ namespace Viewer {
 		protected override void OnPaint(PaintEventArgs pe) {
 			int ypos = 0;
 			if (head != null) {
-				Brush gray = Brushes.LightGray;
-				pe.Graphics.FillRectangle(gray, 0, 0, Width, font_height);
+				pe.Graphics.FillRectangle(Brushes.LightGray, 0, 0, Width, font_height);
 				Point pt = new Point(2, 0);
 				head.Render(pe.Graphics, pt, Color.DarkBlue, unread);
-				Pen dkblue = Pens.DarkBlue;
-				pe.Graphics.DrawLine(dkblue, 0, font_height, 
+				pe.Graphics.DrawLine(Pens.DarkBlue, 0, font_height, 
 					Width, font_height);
 				ypos = HeadingHeight;
 			}
@@ -587,8 +585,7 @@ namespace Viewer {
 				total_height = Height - font_height - 1;
 				pe.Graphics.DrawLine(Pens.DarkBlue,
 					0, total_height, Width, total_height);
-				Brush backg2 = Brushes.LightBlue;
-				pe.Graphics.FillRectangle(backg2, 0, total_height+1,
+				pe.Graphics.FillRectangle(Brushes.LightBlue, 0, total_height+1,
 							  Width, font_height);
 				Point pt = new Point(2, total_height + 1);
 				tail.Render(pe.Graphics, pt, Color.DarkBlue,

@@ -112,17 +112,17 @@ namespace Viewer {
 				if (Underline) {
 					fs |= FontStyle.Underline;
 				}
-				float cx;
+				float em_size;
 				// The sign of size picks the point size: 0 gives 10, positive gives 12, negative
 				// gives 8.
 				if (size == 0) {
-					cx = 10;
+					em_size = 10;
 				} else if (size > 0) {
-					cx = 12;
+					em_size = 12;
 				} else {
-					cx = 8;
+					em_size = 8;
 				}
-				return new Font(FontFamily.GenericSansSerif, cx, fs);
+				return new Font(FontFamily.GenericSansSerif, em_size, fs);
 			}
 		}
 

@@ -182,8 +182,7 @@ namespace Viewer
 
 		private void UpdateList(object sender, EventArgs e)
 		{
-			ArrayList images = names;
-			lock(images)
+			lock(names)
 			{
 				// Only names added since the last call become items, so names must only grow.
 				for (int idx = listView.Items.Count ;  idx < names.Count ;  idx++)

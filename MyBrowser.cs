@@ -56,6 +56,12 @@ namespace Viewer {
         int last_tick = 0;
 
         /// <summary>
+        /// Whether a Return is held, and whether its first press went to the text input. A held
+        /// key repeats its press, so only the first one counts.
+        /// </summary>
+        bool return_held = false, return_to_input = false;
+
+        /// <summary>
         /// Appended after every page so JumpToEnd has an "end" anchor to scroll to.
         /// </summary>
         const string end_tags = "<a name=end/>";
@@ -105,6 +111,12 @@ namespace Viewer {
         // Filter messages, particularly to enable the [Enter] key to complete text input and
         // also to disable the browser's submit button behavior
         public bool PreFilterMessage (ref Microsoft.WindowsCE.Forms.Message m) {
+            if ((int)m.WParam == (char)Keys.Return && (m.Msg == WM_KEYDOWN || m.Msg == WM_KEYUP)) {
+                if (m.Msg == WM_KEYDOWN && !return_held)
+                    return_to_input = this.TextInputEnabled;
+                return_held = m.Msg == WM_KEYDOWN;
+            }
+
             // Text fields are "hot"
             if (this.TextInputEnabled) {
                 int wParam = (int)m.WParam;
@@ -118,9 +130,10 @@ namespace Viewer {
                     }
                 }
 
-                // Use an Enter key release to finish text input
+                // Use an Enter key release to finish text input, when its press went to the text input
                 if (m.Msg == WM_KEYUP && wParam == (char)Keys.Return) {
-                    this.OnKeyPress(new KeyPressEventArgs('\n'));
+                    if (return_to_input)
+                        this.OnKeyPress(new KeyPressEventArgs('\n'));
                     return true;
                 }
 

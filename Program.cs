@@ -1336,6 +1336,9 @@ public class MainForm : System.Windows.Forms.Form
 					chatCtl.JumpToEnd();
 				}
 
+				// NewPage's page_changed laid a canvas out by the previous page; lay it out again on this one
+				canvasCtl.Hide();
+				the_canvas=null;
 				CheckTheCanvas();
 				CheckForDownloads(page);
 			}
@@ -3508,6 +3511,10 @@ public class MainForm : System.Windows.Forms.Form
 	private void settingsMenu_Click(object sender, System.EventArgs e)
 	{
 		int pos=CurrSel;
+		if(pos<0)
+		{
+			return;
+		}
 
 		LANDELOR landelor=my_db[pos];
 		LandelorSettingsForm ss=new LandelorSettingsForm(landelor);

@@ -36,6 +36,14 @@ namespace Viewer.Tests
 			foreach (char c in text)
 				tb.SelectedText = c.ToString();
 		}
+		/// <summary>A Return key message handed to the program's message filter; true when the filter takes it.</summary>
+		static bool Return(App app, int msg)
+		{
+			Microsoft.WindowsCE.Forms.Message m = new Microsoft.WindowsCE.Forms.Message();
+			m.Msg = msg;
+			m.WParam = (IntPtr)(int)Keys.Return;
+			return (app.Get("chatCtl") as MyBrowser).PreFilterMessage(ref m);
+		}
 		static void Msg(App app, string text) { app.Wait(() => (app.Get("msgLabel") as Label).Text == text, text); }
 
 		[Fact]
@@ -146,6 +154,14 @@ namespace Viewer.Tests
 			using (App app = Open(rules))
 			{
 				See(app, "Name?");
+				// Return held on the contact opens the cached page; neither its repeat nor its release answers.
+				app.Call("exitChatMenu_Click", null, null);
+				Assert.False(Return(app, 0x100));
+				App.Open(app.Form, 1);
+				Assert.True(Return(app, 0x100));
+				Assert.True(Return(app, 0x101));
+				Ui.Pump(300);
+				Assert.DoesNotContain("got [", app.Shown);
 				// A yes/no sub-page, answered, left, and opened again from the cache.
 				for (int i = 0; i < 2; i++)
 				{
@@ -160,7 +176,9 @@ namespace Viewer.Tests
 					app.Call("sendMenu_Click", null, null);
 				}
 				Assert.Equal("bob", (app.Get("textBox") as TextBox).Text);
-				app.Call("DoSend");
+				Idle(app);
+				Return(app, 0x100);
+				Return(app, 0x101);
 				See(app, "got [bob]");
 				Assert.Contains("&nbsp;bob", app.Shown);
 

@@ -129,6 +129,7 @@ namespace Viewer.Tests
 				string said = null;
 				Select(app, -1);
 				app.Call("removeMenu_Click", null, null);
+				app.Call("settingsMenu_Click", null, null);
 				Select(app, 0);
 				Ui.OnMessageBox(DialogResult.OK, text => said = text);
 				app.Call("removeMenu_Click", null, null);

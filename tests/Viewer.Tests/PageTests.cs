@@ -92,6 +92,7 @@ namespace Viewer.Tests
 		{
 			using (App app = Member("<title>Cv</title>Over canvas<canvas id=c1>c red; r 10,10,50,30; c #0000ff; m 0,0; l 100,100;</canvas><resp t=none/>",
 				"met:zoom\tact:xc1.setview(0,0,60,60)\n" +
+				"met:sectreq:tall\tpat:tall,,r,Tall<br>page<br>of<br>lines<resp t=none/>  \n" +
 				"met:sectreq:anim\tpat:anim,,r,<title>An</title>Anim<canvas id=a1 anim=1>c yellow;<sect id=f1 wait=300>r 0,0,40,40;</sect><sect id=f2>r 40,0,40,40;</sect></canvas><resp t=none/>  \n"))
 			{
 				Start(app, "Over canvas");
@@ -107,6 +108,14 @@ namespace Viewer.Tests
 
 				app.Call("nav_prv", "act:zoom");
 				app.Wait(() => Pixel(app, 55 * xs, 35 * ys).ToArgb() == Color.Red.ToArgb(), "setview redraw");
+
+				// shown again from the cache after a taller page, laid out as the first time
+				Control cv = app.Get("canvasCtl") as Control;
+				Rectangle first = cv.Bounds;
+				app.Call("nav_prv", "new:tall");
+				app.Wait(() => app.Shown.Contains("Tall"), "tall page");
+				app.Call("nav_prv", "new:" + Page.HomeID);
+				Assert.Equal(first, cv.Bounds);
 
 				app.Call("nav_prv", "new:anim");
 				app.Wait(() => app.Get("the_canvas") is Section s && s.ID == "a1", "anim canvas");

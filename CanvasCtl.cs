@@ -34,6 +34,8 @@ namespace Viewer
 
 		public void Show(Viewer.Canvas node)
 		{
+			// Stops the animation of the canvas shown before, and repaints all of the control.
+			Hide();
 			canvas = node;
 
 			using (Graphics g = CreateGraphics())
@@ -120,6 +122,7 @@ namespace Viewer
 				else
 				{
 					anim_timer.Enabled = false;
+					--anim_frame;
 					return; // if we return without doing a complete tick, we don't repaint
 				}
 			}

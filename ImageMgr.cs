@@ -41,13 +41,15 @@ namespace Viewer {
         /// Start fetching an image right away and return a ptr to the WorkItem
         /// When the fetch is complete, invoke the callback
         /// </summary>
-        public WorkItem StartFetch(string img_id, WorkItemComplete cback) {
+        public WorkItem StartFetch(string img_id, WorkItemComplete cback, object data = null) {
             // A pending fetch for the same id is returned as is, and only its first caller's
-            // callback is kept.
+            // callback and data are kept.
             WorkItem w = fetch_ids[img_id] as WorkItem;
             if (w != null) return w;
 
             w = new WorkItem(img_id, cback);
+            // Set before the item is queued, where any fetch thread may take it.
+            w.data = data;
 
             lock(this.fetch_queue) {
                 this.fetch_queue.Enqueue(w);

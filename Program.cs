@@ -2579,29 +2579,22 @@ public class MainForm : System.Windows.Forms.Form
 
 					if(icon_paths.Length==1)
 					{
-						WorkItem itm=
-							iconmgr.StartFetch(icon_paths[0],
-							new WorkItemComplete(IconOnlineFetchComplete));
-						itm.data=new_one;
+						iconmgr.StartFetch(icon_paths[0],
+							new WorkItemComplete(IconOnlineFetchComplete),new_one);
 					}
 					else
 					{
-						WorkItem itm=
-							iconmgr.StartFetch(icon_paths[0],
-							new WorkItemComplete(IconOnlineFetchComplete));
-						itm.data=new_one;
+						iconmgr.StartFetch(icon_paths[0],
+							new WorkItemComplete(IconOnlineFetchComplete),new_one);
 
-						itm=
-							iconmgr.StartFetch(icon_paths[1],
-							new WorkItemComplete(IconOfflineFetchComplete));
-						itm.data=new_one;
+						iconmgr.StartFetch(icon_paths[1],
+							new WorkItemComplete(IconOfflineFetchComplete),new_one);
 					}
 
 					if(sound!=null)
 					{
-						WorkItem itm=soundmgr.StartFetch(sound,
-							new WorkItemComplete(SoundFetchComplete));
-						itm.data=new_one;
+						soundmgr.StartFetch(sound,
+							new WorkItemComplete(SoundFetchComplete),new_one);
 					}
 				}
 				catch(ArgumentException)

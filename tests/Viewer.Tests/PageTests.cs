@@ -93,7 +93,8 @@ namespace Viewer.Tests
 			using (App app = Member("<title>Cv</title>Over canvas<canvas id=c1>c red; r 10,10,50,30; c #0000ff; m 0,0; l 100,100;</canvas><resp t=none/>",
 				"met:zoom\tact:xc1.setview(0,0,60,60)\n" +
 				"met:sectreq:tall\tpat:tall,,r,Tall<br>page<br>of<br>lines<resp t=none/>  \n" +
-				"met:sectreq:anim\tpat:anim,,r,<title>An</title>Anim<canvas id=a1 anim=1>c yellow;<sect id=f1 wait=300>r 0,0,40,40;</sect><sect id=f2>r 40,0,40,40;</sect></canvas><resp t=none/>  \n"))
+				"met:sectreq:anim\tpat:anim,,r,<title>An</title>Anim<br>page<canvas id=a1 anim=1>c yellow;<sect id=f1 wait=300>r 0,0,40,40;</sect><sect id=f2>r 40,0,40,40;</sect></canvas><resp t=none/>  \n" +
+				"met:sectreq:loop\tpat:loop,,r,Loop<canvas id=a2 anim=1,loop>c yellow;<sect id=g1>r 0,0,40,40;</sect><sect id=g2>r 40,0,40,40;</sect></canvas><resp t=none/>  \n"))
 			{
 				Start(app, "Over canvas");
 				app.Wait(() => app.Get("the_canvas") != null, "canvas shown");
@@ -122,6 +123,17 @@ namespace Viewer.Tests
 				Assert.Equal(Color.Yellow.ToArgb(), Pixel(app, 10, 10).ToArgb());
 				app.Wait(() => Pixel(app, 50, 10).ToArgb() == Color.Yellow.ToArgb(), "second frame");
 				Assert.Equal(Color.Black.ToArgb(), Pixel(app, 10, 10).ToArgb());
+
+				// Back lays the stopped anim out on the shorter home page before home's canvas is shown
+				app.Wait(() => !(Ui.Get(cv, "anim_timer") as Timer).Enabled, "anim stopped");
+				app.Call("sendMenu_Click", null, null);
+				Assert.Equal(first, cv.Bounds);
+				// Back from a running anim: its timer draws no more frames
+				app.Call("nav_prv", "new:loop");
+				app.Wait(() => app.Get("the_canvas") is Section s && s.ID == "a2", "loop canvas");
+				app.Call("sendMenu_Click", null, null);
+				Ui.Pump(500);
+				Assert.Equal(Color.Red.ToArgb(), Pixel(app, 55 * xs, 35 * ys).ToArgb());
 			}
 		}
 

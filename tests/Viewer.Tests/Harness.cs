@@ -195,7 +195,8 @@ namespace Viewer.Tests
 			File.WriteAllText(Path.Combine(Folder, "dir.txt"), dir);
 			MainForm f = NewForm();
 			Ui.Call(f, "signInMenu_Click", null, null);
-			Ui.Wait(() => f.Mode == MainMode.Menu, "second sign in");
+			// Signed in: in Menu, or already in Incoming when a stored alert came with the sign-in.
+			Ui.Wait(() => f.Mode == MainMode.Menu || f.Mode == MainMode.Incoming, "second sign in");
 			return f;
 		}
 
